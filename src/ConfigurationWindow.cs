@@ -1,7 +1,6 @@
 using System.Globalization;
 using Dalamud.Bindings.ImGui;
 using Dalamud.Interface.Windowing;
-using HuntVoidWatcher.Detection;
 using System.Linq;
 
 namespace HuntVoidWatcher;

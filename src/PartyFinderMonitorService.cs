@@ -168,15 +168,15 @@ internal sealed class PartyFinderMonitorService : IDisposable
         }
 
         var permissionRequest = new NotificationPermissionRequest(
-            SourceKind: "party_finder",
-            SourceName: "pf_hunt_listing",
-            ServerWorld: snapshot.WorldName,
-            WatcherEntityId: 0,
-            LocationName: snapshot.TerritoryName,
-            ContentKey: snapshot.DedupKey,
-            ReporterCharacterName: snapshot.HostName,
-            ReporterReportKey: BuildReporterKey(),
-            OccurredAt: DateTimeOffset.UtcNow.ToString("O"),
+            Category: "party_finder",
+            EventType: "pf_hunt_listing",
+            WorldName: snapshot.WorldName,
+            TerritoryId: 0,
+            TerritoryName: snapshot.TerritoryName,
+            SubjectKey: snapshot.DedupKey,
+            SubjectName: snapshot.HostName,
+            ReporterKey: BuildReporterKey(),
+            ReportedAtUtcIso: DateTimeOffset.UtcNow.ToString("O"),
             PluginVersion: PluginVersion.Current);
 
         var permissionDecision = await _permissionService.RequestPermissionAsync(permissionRequest);

@@ -1,0 +1,6 @@
+namespace HuntVoidWatcher;
+
+internal interface IGamePresenceProvider
+{
+    GamePresenceSnapshot Capture();
+}

@@ -1,0 +1,245 @@
+using Dalamud.Game;
+using Dalamud.Interface.Windowing;
+using Dalamud.Plugin;
+using Dalamud.Plugin.Services;
+using Lumina.Excel.Sheets;
+
+namespace HuntVoidWatcher;
+
+/// <summary>
+/// The plug-in the framework loads: it loads the settings, creates every service and window, joins
+/// them to the framework's events, and undoes all of it on Dispose.
+/// </summary>
+public sealed class Plugin : IDalamudPlugin
+{
+    /// <summary>Failed unlock tries allowed before the key entry is locked for UnlockCooldown.</summary>
+    private const int UnlockAttemptsBeforeCooldown = 3;
+    private static readonly TimeSpan UnlockCooldown = TimeSpan.FromSeconds(30);
+
+    private readonly IDalamudPluginInterface _pluginInterface;
+    private readonly IFramework _framework;
+    private readonly IClientState _clientState;
+    private readonly IObjectTable _objectTable;
+    private readonly IChatGui _chatGui;
+    private readonly IDataManager _dataManager;
+    private readonly IPluginLog _pluginLog;
+    private readonly ObserverConfiguration _configuration;
+    private readonly WindowSystem _windowSystem = new("HuntVoidWatcher");
+    private readonly ConfigurationWindow _configurationWindow;
+    private readonly DiscordWebhookClient _webhookClient = new();
+    private readonly DisconnectReloginService _disconnectReloginService;
+    private readonly SpreadsheetSyncService _spreadsheetSyncService;
+    private readonly ChatRelayService _chatRelayService;
+    private readonly PartyFinderMonitorService _partyFinderMonitorService;
+    private readonly SmobTriggerDetectionService _smobTriggerDetectionService;
+    private int _failedUnlockAttempts;
+    private DateTimeOffset? _unlockNextRetryUtc;
+
+    public Plugin(
+        IDalamudPluginInterface pluginInterface,
+        IFramework framework,
+        IClientState clientState,
+        IObjectTable objectTable,
+        IChatGui chatGui,
+        IDataManager dataManager,
+        IGameGui gameGui,
+        IAddonLifecycle addonLifecycle,
+        IPartyFinderGui partyFinderGui,
+        IPluginLog pluginLog)
+    {
+        _pluginInterface = pluginInterface;
+        _framework = framework;
+        _clientState = clientState;
+        _objectTable = objectTable;
+        _chatGui = chatGui;
+        _dataManager = dataManager;
+        _pluginLog = pluginLog;
+        _configuration = pluginInterface.GetPluginConfig() as ObserverConfiguration ?? new ObserverConfiguration();
+        _configuration.Clamp();
+        SaveConfiguration();
+
+        var notificationPermissionService = new NotificationPermissionService(pluginLog, GetConfiguration);
+        var presenceQueryService = new PresenceQueryService(pluginLog, GetConfiguration);
+        var highlightNotificationService = new HighlightNotificationService(_webhookClient, pluginLog, GetConfiguration);
+        _disconnectReloginService = new DisconnectReloginService(dataManager, gameGui, addonLifecycle, pluginLog, GetConfiguration, SaveConfiguration);
+        _spreadsheetSyncService = new SpreadsheetSyncService(
+            new AppsScriptSpreadsheetClient(GetConfiguration),
+            new DalamudGamePresenceProvider(clientState, objectTable, dataManager),
+            pluginLog,
+            GetConfiguration);
+        _chatRelayService = new ChatRelayService(_webhookClient, pluginLog, clientState, objectTable, dataManager, GetConfiguration);
+        _partyFinderMonitorService = new PartyFinderMonitorService(
+            clientState,
+            dataManager,
+            objectTable,
+            partyFinderGui,
+            _webhookClient,
+            notificationPermissionService,
+            presenceQueryService,
+            pluginLog,
+            GetConfiguration);
+        _smobTriggerDetectionService = new SmobTriggerDetectionService(
+            clientState,
+            objectTable,
+            dataManager,
+            _webhookClient,
+            highlightNotificationService,
+            presenceQueryService,
+            pluginLog,
+            GetConfiguration);
+
+        _configurationWindow = new ConfigurationWindow(
+            _configuration,
+            OnConfigurationSaved,
+            () => { },
+            () => { },
+            () => SendTestNotification(_configuration.ChatRelayWebhookUrl, "Chat relay"),
+            () => { },
+            () => { },
+            () => _configuration.AccessUnlockedOnce,
+            TryUnlock,
+            GetCurrentTerritory,
+            ResolveJapaneseTerritoryName,
+            LoadSelectableWorlds(),
+            LoadSelectableFates());
+        _windowSystem.AddWindow(_configurationWindow);
+
+        _pluginInterface.UiBuilder.Draw += _windowSystem.Draw;
+        _pluginInterface.UiBuilder.OpenConfigUi += OpenConfigurationWindow;
+        _framework.Update += OnFrameworkUpdate;
+        _clientState.Login += OnLogin;
+        _clientState.Logout += OnLogout;
+        _clientState.TerritoryChanged += OnTerritoryChanged;
+        _chatGui.ChatMessage += _chatRelayService.OnChatMessage;
+        _chatGui.ChatMessage += _smobTriggerDetectionService.OnChatMessage;
+        _chatGui.LogMessage += _smobTriggerDetectionService.OnLogMessage;
+    }
+
+    public void Dispose()
+    {
+        _chatGui.LogMessage -= _smobTriggerDetectionService.OnLogMessage;
+        _chatGui.ChatMessage -= _smobTriggerDetectionService.OnChatMessage;
+        _chatGui.ChatMessage -= _chatRelayService.OnChatMessage;
+        _clientState.TerritoryChanged -= OnTerritoryChanged;
+        _clientState.Logout -= OnLogout;
+        _clientState.Login -= OnLogin;
+        _framework.Update -= OnFrameworkUpdate;
+        _pluginInterface.UiBuilder.OpenConfigUi -= OpenConfigurationWindow;
+        _pluginInterface.UiBuilder.Draw -= _windowSystem.Draw;
+        _windowSystem.RemoveAllWindows();
+
+        _spreadsheetSyncService.RequestOfflineSync("plugin_unload", force: true);
+        _spreadsheetSyncService.Dispose();
+        _partyFinderMonitorService.Dispose();
+        _disconnectReloginService.Dispose();
+    }
+
+    private ObserverConfiguration GetConfiguration() => _configuration;
+
+    private void SaveConfiguration() => _pluginInterface.SavePluginConfig(_configuration);
+
+    private void OnConfigurationSaved()
+    {
+        SaveConfiguration();
+        _spreadsheetSyncService.RequestOnlineSync("settings_saved", force: true);
+    }
+
+    private void OpenConfigurationWindow() => _configurationWindow.IsOpen = true;
+
+    private void OnFrameworkUpdate(IFramework framework)
+    {
+        var isLoggedIn = _clientState.IsLoggedIn;
+        if (isLoggedIn && _objectTable.LocalPlayer is { } player)
+        {
+            _disconnectReloginService.RememberCharacter(
+                player.Name.TextValue,
+                GameDataNameResolver.ResolveHomeWorldName(player, _dataManager),
+                GameDataNameResolver.ResolveCurrentWorldName(player, string.Empty));
+        }
+
+        _disconnectReloginService.Tick(isLoggedIn);
+        _spreadsheetSyncService.Tick();
+        _chatRelayService.Tick();
+        _partyFinderMonitorService.Tick();
+        _smobTriggerDetectionService.Tick();
+    }
+
+    private void OnLogin() => _spreadsheetSyncService.RequestOnlineSync("login", force: true, resetStayStart: true);
+
+    private void OnLogout(int type, int code)
+    {
+        _spreadsheetSyncService.RequestOfflineSync("logout", force: true);
+        _disconnectReloginService.OnLogout(type, code);
+    }
+
+    private void OnTerritoryChanged(ushort territoryId) =>
+        _spreadsheetSyncService.RequestOnlineSync("territory_changed", force: true, resetStayStart: true);
+
+    /// <summary>
+    /// The plug-in holds no key, so no key can pass: a blank key is "empty", any other "invalid",
+    /// and repeated failures lock the entry for a while ("cooldown").
+    /// </summary>
+    private (bool Success, string Message, DateTimeOffset? NextRetryUtc) TryUnlock(string key)
+    {
+        var now = DateTimeOffset.UtcNow;
+        if (_unlockNextRetryUtc is { } nextRetry && now < nextRetry)
+            return (false, "cooldown", nextRetry);
+
+        if (string.IsNullOrWhiteSpace(key))
+            return (false, "empty", null);
+
+        _failedUnlockAttempts++;
+        if (_failedUnlockAttempts < UnlockAttemptsBeforeCooldown)
+            return (false, "invalid", null);
+
+        _failedUnlockAttempts = 0;
+        _unlockNextRetryUtc = now.Add(UnlockCooldown);
+        return (false, "cooldown", _unlockNextRetryUtc);
+    }
+
+    private (uint TerritoryId, string TerritoryName, bool IsSmob) GetCurrentTerritory()
+    {
+        uint territoryId = _clientState.TerritoryType;
+        var territoryName = GameDataNameResolver.ResolveTerritoryName(_dataManager, territoryId, string.Empty);
+        return (territoryId, territoryName, SmobAreaCatalog.IsSmobArea(territoryId, territoryName));
+    }
+
+    private string ResolveJapaneseTerritoryName(uint territoryId)
+    {
+        var name = _dataManager.GetExcelSheet<TerritoryType>(ClientLanguage.Japanese).GetRowOrDefault(territoryId)?.PlaceName.ValueNullable?.Name.ToString().Trim();
+        return string.IsNullOrWhiteSpace(name) ? territoryId.ToString() : name;
+    }
+
+    private IReadOnlyList<SelectableWorldEntry> LoadSelectableWorlds() =>
+        _dataManager.GetExcelSheet<World>()
+            .Where(world => world.IsPublic)
+            .Select(world => new SelectableWorldEntry(world.Name.ToString(), world.DataCenter.ValueNullable?.Name.ToString() ?? string.Empty))
+            .ToArray();
+
+    private IReadOnlyList<SelectableFateEntry> LoadSelectableFates() =>
+        _dataManager.GetExcelSheet<Fate>()
+            .Select(fate => new SelectableFateEntry(fate.RowId, fate.Name.ToString(), string.Empty))
+            .ToArray();
+
+    private void SendTestNotification(string webhookUrl, string label)
+    {
+        if (string.IsNullOrWhiteSpace(webhookUrl))
+        {
+            _pluginLog.Warning("{Label} test notification skipped: the webhook URL is empty.", label);
+            return;
+        }
+
+        _ = Task.Run(async () =>
+        {
+            try
+            {
+                await _webhookClient.SendMessageAsync(webhookUrl, $"[HuntVoidWatcher] {label} test notification v{PluginVersion.Current}");
+                _pluginLog.Information("{Label} test notification sent.", label);
+            }
+            catch (Exception ex)
+            {
+                _pluginLog.Warning(ex, "{Label} test notification failed.", label);
+            }
+        });
+    }
+}

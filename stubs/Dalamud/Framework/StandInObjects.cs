@@ -1,0 +1,115 @@
+// Stand-in for the game's objects, FATEs, log messages and party-finder listings as the framework hands them to a
+// plug-in: plain objects whose values the host sets.
+using System.Numerics;
+using Dalamud.Game.Chat;
+using Dalamud.Game.ClientState.Fates;
+using Dalamud.Game.ClientState.Objects.Enums;
+using Dalamud.Game.ClientState.Objects.SubKinds;
+using Dalamud.Game.ClientState.Objects.Types;
+using Dalamud.Game.Gui.PartyFinder.Types;
+using Dalamud.Game.Text.SeStringHandling;
+using Lumina.Data;
+using Lumina.Excel;
+using Lumina.Excel.Sheets;
+using Lumina.Text.ReadOnly;
+
+namespace Dalamud.StandIn;
+
+public abstract class StandInCharacter(string name, ObjectKind kind) : IBattleChara
+{
+    private static ulong _nextId = 0x10000000;
+
+    public SeString Name { get; set; } = name;
+    public ulong GameObjectId { get; } = Interlocked.Increment(ref _nextId);
+    public uint EntityId => (uint)GameObjectId;
+    public uint OwnerId { get; set; } = 0xE0000000;
+    public ObjectKind ObjectKind { get; } = kind;
+    public byte SubKind { get; set; }
+    public Vector3 Position { get; set; }
+    public float Rotation { get; set; }
+    public bool IsTargetable { get; set; } = true;
+    public bool IsDead => CurrentHp == 0;
+    public nint Address => (nint)GameObjectId;
+    public uint CurrentHp { get; set; } = 100_000;
+    public uint MaxHp { get; set; } = 100_000;
+    public byte Level { get; set; } = 100;
+    public uint ClassJobId { get; set; }
+    public uint OnlineStatusId { get; set; }
+    public uint NameId { get; set; }
+    public RowRef<ClassJob> ClassJob => new(ClassJobId, Language.English);
+    public RowRef<OnlineStatus> OnlineStatus => new(OnlineStatusId, Language.English);
+}
+
+public sealed class StandInPlayer(string name, uint homeWorldId, uint currentWorldId) : StandInCharacter(name, ObjectKind.Player), IPlayerCharacter
+{
+    public uint HomeWorldId { get; set; } = homeWorldId;
+    public uint CurrentWorldId { get; set; } = currentWorldId;
+    public uint MinionId { get; set; }
+    public RowRef<World> HomeWorld => new(HomeWorldId, Language.English);
+    public RowRef<World> CurrentWorld => new(CurrentWorldId, Language.English);
+    public RowRef<Companion>? CurrentMinion => MinionId == 0 ? null : new RowRef<Companion>(MinionId, Language.English);
+}
+
+public sealed class StandInNpc : StandInCharacter, IBattleNpc
+{
+    public StandInNpc(string name, uint nameId) : base(name, ObjectKind.BattleNpc)
+    {
+        NameId = nameId;
+        SubKind = (byte)BattleNpcSubKind.Enemy;
+    }
+
+    public BattleNpcSubKind BattleNpcKind => (BattleNpcSubKind)SubKind;
+}
+
+public sealed class StandInFate(ushort fateId, string name, ushort territoryId) : IFate
+{
+    public ushort FateId { get; } = fateId;
+    public SeString Name { get; set; } = name;
+    public FateState State { get; set; } = FateState.Running;
+    public byte Progress { get; set; }
+    public long TimeRemaining { get; set; } = 900;
+    public long StartTimeEpoch { get; set; } = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+    public short Duration { get; set; } = 900;
+    public Vector3 Position { get; set; }
+    public float Radius { get; set; } = 20;
+    public RowRef<TerritoryType> TerritoryType { get; } = new(territoryId, Language.English);
+    public nint Address => FateId;
+}
+
+public sealed class StandInLogEntity(string name, bool isPlayer, uint homeWorldId) : ILogMessageEntity
+{
+    public ReadOnlySeString Name { get; } = new(name);
+    public bool IsPlayer { get; } = isPlayer;
+    public RowRef<World> HomeWorld { get; } = new(homeWorldId, Language.English);
+}
+
+public sealed class StandInLogMessage(uint logMessageId, ILogMessageEntity? source, ILogMessageEntity? target, params string[] parameters) : ILogMessage
+{
+    public uint LogMessageId { get; } = logMessageId;
+    public RowRef<LogMessage> GameData => new(LogMessageId, Language.English);
+    public ILogMessageEntity? SourceEntity { get; } = source;
+    public ILogMessageEntity? TargetEntity { get; } = target;
+    public int ParameterCount => parameters.Length;
+
+    public bool TryGetStringParameter(int index, out ReadOnlySeString value)
+    {
+        value = index >= 0 && index < parameters.Length ? new ReadOnlySeString(parameters[index]) : default;
+        return index >= 0 && index < parameters.Length;
+    }
+
+    /// <summary>The log text of the LogMessage row with the entities and parameters written after it.</summary>
+    public ReadOnlySeString FormatLogMessageForDebugging() =>
+        new(string.Join(" ", new[] { GameData.ValueNullable?.Text.ToString(), SourceEntity?.Name.ToString(), TargetEntity?.Name.ToString() }.Concat(parameters).Where(s => !string.IsNullOrEmpty(s))));
+}
+
+public sealed class StandInListing(uint id, string name, string description, DutyCategory category, uint worldId, uint searchAreaTerritoryId) : IPartyFinderListing
+{
+    public uint Id { get; } = id;
+    public SeString Name { get; } = name;
+    public SeString Description { get; } = description;
+    public RowRef<World> World { get; } = new(worldId, Language.English);
+    public RowRef<World> HomeWorld { get; } = new(worldId, Language.English);
+    public RowRef<World> CurrentWorld { get; } = new(worldId, Language.English);
+    public DutyCategory Category { get; } = category;
+    public RowRef<TerritoryType> SearchArea { get; } = new(searchAreaTerritoryId, Language.English);
+}
