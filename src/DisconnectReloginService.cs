@@ -106,10 +106,13 @@ internal sealed class DisconnectReloginService : IDisposable
             dataCenterId);
     }
 
+    public static bool IsUnexpectedDisconnect(int logoutType, int logoutCode) =>
+        logoutType == UnexpectedLogoutType && UnexpectedDisconnectCodes.Contains(logoutCode);
+
     public void OnLogout(int logoutType, int logoutCode)
     {
         // The feature flag, logout type and code must all match before any state changes.
-        if (!_getConfiguration().RelogAfterDisconnect || logoutType != UnexpectedLogoutType || !UnexpectedDisconnectCodes.Contains(logoutCode))
+        if (!_getConfiguration().RelogAfterDisconnect || !IsUnexpectedDisconnect(logoutType, logoutCode))
             return;
 
         if (_lastTarget is null)

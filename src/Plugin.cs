@@ -32,6 +32,7 @@ public sealed class Plugin : IDalamudPlugin
     private readonly ChatRelayService _chatRelayService;
     private readonly PartyFinderMonitorService _partyFinderMonitorService;
     private readonly SmobTriggerDetectionService _smobTriggerDetectionService;
+    private readonly ClientStateNotificationService _clientStateNotificationService;
     private int _failedUnlockAttempts;
     private DateTimeOffset? _unlockNextRetryUtc;
 
@@ -87,6 +88,12 @@ public sealed class Plugin : IDalamudPlugin
             presenceQueryService,
             pluginLog,
             GetConfiguration);
+        _clientStateNotificationService = new ClientStateNotificationService(
+            new DalamudGamePresenceProvider(clientState, objectTable, dataManager),
+            _webhookClient,
+            highlightNotificationService,
+            pluginLog,
+            GetConfiguration);
 
         _configurationWindow = new ConfigurationWindow(
             _configuration,
@@ -110,6 +117,9 @@ public sealed class Plugin : IDalamudPlugin
         _clientState.Login += OnLogin;
         _clientState.Logout += OnLogout;
         _clientState.TerritoryChanged += OnTerritoryChanged;
+        _clientState.Login += _clientStateNotificationService.OnLogin;
+        _clientState.Logout += _clientStateNotificationService.OnLogout;
+        _clientState.TerritoryChanged += _clientStateNotificationService.OnTerritoryChanged;
         _chatGui.ChatMessage += _chatRelayService.OnChatMessage;
         _chatGui.ChatMessage += _smobTriggerDetectionService.OnChatMessage;
         _chatGui.LogMessage += _smobTriggerDetectionService.OnLogMessage;
@@ -120,6 +130,9 @@ public sealed class Plugin : IDalamudPlugin
         _chatGui.LogMessage -= _smobTriggerDetectionService.OnLogMessage;
         _chatGui.ChatMessage -= _smobTriggerDetectionService.OnChatMessage;
         _chatGui.ChatMessage -= _chatRelayService.OnChatMessage;
+        _clientState.TerritoryChanged -= _clientStateNotificationService.OnTerritoryChanged;
+        _clientState.Logout -= _clientStateNotificationService.OnLogout;
+        _clientState.Login -= _clientStateNotificationService.OnLogin;
         _clientState.TerritoryChanged -= OnTerritoryChanged;
         _clientState.Logout -= OnLogout;
         _clientState.Login -= OnLogin;
