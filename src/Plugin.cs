@@ -32,6 +32,7 @@ public sealed class Plugin : IDalamudPlugin
     private readonly ChatRelayService _chatRelayService;
     private readonly PartyFinderMonitorService _partyFinderMonitorService;
     private readonly SmobTriggerDetectionService _smobTriggerDetectionService;
+    private readonly CharacterTrackingService _characterTrackingService;
     private int _failedUnlockAttempts;
     private DateTimeOffset? _unlockNextRetryUtc;
 
@@ -87,12 +88,13 @@ public sealed class Plugin : IDalamudPlugin
             presenceQueryService,
             pluginLog,
             GetConfiguration);
+        _characterTrackingService = new CharacterTrackingService(clientState, objectTable, dataManager, _webhookClient, highlightNotificationService, pluginLog, GetConfiguration);
 
         _configurationWindow = new ConfigurationWindow(
             _configuration,
             OnConfigurationSaved,
             () => { },
-            () => { },
+            () => SendTestNotification(_configuration.CharacterTrackingWebhookUrl, "Character tracking"),
             () => SendTestNotification(_configuration.ChatRelayWebhookUrl, "Chat relay"),
             () => { },
             () => { },
@@ -113,10 +115,12 @@ public sealed class Plugin : IDalamudPlugin
         _chatGui.ChatMessage += _chatRelayService.OnChatMessage;
         _chatGui.ChatMessage += _smobTriggerDetectionService.OnChatMessage;
         _chatGui.LogMessage += _smobTriggerDetectionService.OnLogMessage;
+        _chatGui.ChatMessage += _characterTrackingService.OnChatMessage;
     }
 
     public void Dispose()
     {
+        _chatGui.ChatMessage -= _characterTrackingService.OnChatMessage;
         _chatGui.LogMessage -= _smobTriggerDetectionService.OnLogMessage;
         _chatGui.ChatMessage -= _smobTriggerDetectionService.OnChatMessage;
         _chatGui.ChatMessage -= _chatRelayService.OnChatMessage;
@@ -162,6 +166,7 @@ public sealed class Plugin : IDalamudPlugin
         _chatRelayService.Tick();
         _partyFinderMonitorService.Tick();
         _smobTriggerDetectionService.Tick();
+        _characterTrackingService.Tick();
     }
 
     private void OnLogin() => _spreadsheetSyncService.RequestOnlineSync("login", force: true, resetStayStart: true);
@@ -170,10 +175,14 @@ public sealed class Plugin : IDalamudPlugin
     {
         _spreadsheetSyncService.RequestOfflineSync("logout", force: true);
         _disconnectReloginService.OnLogout(type, code);
+        _characterTrackingService.CloseAll("logout");
     }
 
-    private void OnTerritoryChanged(ushort territoryId) =>
+    private void OnTerritoryChanged(ushort territoryId)
+    {
         _spreadsheetSyncService.RequestOnlineSync("territory_changed", force: true, resetStayStart: true);
+        _characterTrackingService.CloseAll("territory_changed");
+    }
 
     /// <summary>
     /// The plug-in holds no key, so no key can pass: a blank key is "empty", any other "invalid",
