@@ -32,6 +32,7 @@ public sealed class Plugin : IDalamudPlugin
     private readonly ChatRelayService _chatRelayService;
     private readonly PartyFinderMonitorService _partyFinderMonitorService;
     private readonly SmobTriggerDetectionService _smobTriggerDetectionService;
+    private readonly UserWatchService _userWatchService;
     private int _failedUnlockAttempts;
     private DateTimeOffset? _unlockNextRetryUtc;
 
@@ -87,6 +88,7 @@ public sealed class Plugin : IDalamudPlugin
             presenceQueryService,
             pluginLog,
             GetConfiguration);
+        _userWatchService = new UserWatchService(_webhookClient, pluginLog, clientState, objectTable, dataManager, GetConfiguration);
 
         _configurationWindow = new ConfigurationWindow(
             _configuration,
@@ -95,7 +97,7 @@ public sealed class Plugin : IDalamudPlugin
             () => { },
             () => SendTestNotification(_configuration.ChatRelayWebhookUrl, "Chat relay"),
             () => { },
-            () => { },
+            () => Array.ForEach(UserWatchParser.Parse(_configuration.UserWatchEntries), entry => SendTestNotification(entry.WebhookUrl, $"User watch ({entry.DisplayName})")),
             () => _configuration.AccessUnlockedOnce,
             TryUnlock,
             GetCurrentTerritory,
@@ -162,6 +164,7 @@ public sealed class Plugin : IDalamudPlugin
         _chatRelayService.Tick();
         _partyFinderMonitorService.Tick();
         _smobTriggerDetectionService.Tick();
+        _userWatchService.Tick();
     }
 
     private void OnLogin() => _spreadsheetSyncService.RequestOnlineSync("login", force: true, resetStayStart: true);
