@@ -34,6 +34,7 @@ public sealed class Plugin : IDalamudPlugin
     private readonly SmobTriggerDetectionService _smobTriggerDetectionService;
     private readonly ClientStateNotificationService _clientStateNotificationService;
     private readonly CharacterTrackingService _characterTrackingService;
+    private readonly UserWatchService _userWatchService;
     private int _failedUnlockAttempts;
     private DateTimeOffset? _unlockNextRetryUtc;
 
@@ -96,6 +97,7 @@ public sealed class Plugin : IDalamudPlugin
             pluginLog,
             GetConfiguration);
         _characterTrackingService = new CharacterTrackingService(clientState, objectTable, dataManager, _webhookClient, highlightNotificationService, pluginLog, GetConfiguration);
+        _userWatchService = new UserWatchService(_webhookClient, pluginLog, clientState, objectTable, dataManager, GetConfiguration);
 
         _configurationWindow = new ConfigurationWindow(
             _configuration,
@@ -104,7 +106,7 @@ public sealed class Plugin : IDalamudPlugin
             () => SendTestNotification(_configuration.CharacterTrackingWebhookUrl, "Character tracking"),
             () => SendTestNotification(_configuration.ChatRelayWebhookUrl, "Chat relay"),
             () => { },
-            () => { },
+            () => Array.ForEach(UserWatchParser.Parse(_configuration.UserWatchEntries), entry => SendTestNotification(entry.WebhookUrl, $"User watch ({entry.DisplayName})")),
             () => _configuration.AccessUnlockedOnce,
             TryUnlock,
             GetCurrentTerritory,
@@ -180,6 +182,7 @@ public sealed class Plugin : IDalamudPlugin
         _partyFinderMonitorService.Tick();
         _smobTriggerDetectionService.Tick();
         _characterTrackingService.Tick();
+        _userWatchService.Tick();
     }
 
     private void OnLogin() => _spreadsheetSyncService.RequestOnlineSync("login", force: true, resetStayStart: true);
