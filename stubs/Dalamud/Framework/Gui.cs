@@ -84,7 +84,7 @@ namespace Dalamud.Game.Gui.PartyFinder.Types
         RowRef<World> HomeWorld { get; }
         RowRef<World> CurrentWorld { get; }
         DutyCategory Category { get; }
-        RowRef<TerritoryType> SearchArea { get; }
+        RowRef<PlaceName> SearchArea { get; }
     }
 
     public interface IPartyFinderListingEventArgs

@@ -111,5 +111,5 @@ public sealed class StandInListing(uint id, string name, string description, Dut
     public RowRef<World> HomeWorld { get; } = new(worldId, Language.English);
     public RowRef<World> CurrentWorld { get; } = new(worldId, Language.English);
     public DutyCategory Category { get; } = category;
-    public RowRef<TerritoryType> SearchArea { get; } = new(searchAreaTerritoryId, Language.English);
+    public RowRef<PlaceName> SearchArea { get; } = new(GameDataFile.Sheet<TerritoryType>(Language.English).GetRowOrDefault(searchAreaTerritoryId)?.PlaceName.RowId ?? 0, Language.English);
 }
