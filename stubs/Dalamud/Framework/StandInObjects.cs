@@ -80,7 +80,8 @@ public sealed class StandInLogEntity(string name, bool isPlayer, uint homeWorldI
 {
     public ReadOnlySeString Name { get; } = new(name);
     public bool IsPlayer { get; } = isPlayer;
-    public RowRef<World> HomeWorld { get; } = new(homeWorldId, Language.English);
+    /// <summary>The entity's home world row, read by the plug-in for its Name.</summary>
+    public World? HomeWorld { get; } = new RowRef<World>(homeWorldId, Language.English).ValueNullable;
 }
 
 public sealed class StandInLogMessage(uint logMessageId, ILogMessageEntity? source, ILogMessageEntity? target, params string[] parameters) : ILogMessage
@@ -111,5 +112,5 @@ public sealed class StandInListing(uint id, string name, string description, Dut
     public RowRef<World> HomeWorld { get; } = new(worldId, Language.English);
     public RowRef<World> CurrentWorld { get; } = new(worldId, Language.English);
     public DutyCategory Category { get; } = category;
-    public RowRef<TerritoryType> SearchArea { get; } = new(searchAreaTerritoryId, Language.English);
+    public RowRef<PlaceName> SearchArea { get; } = new(GameDataFile.Sheet<TerritoryType>(Language.English).GetRowOrDefault(searchAreaTerritoryId)?.PlaceName.RowId ?? 0, Language.English);
 }
