@@ -1895,7 +1895,7 @@ internal sealed partial class FateMonitorService
                 _dataManager,
                 _textureProvider,
                 _textureReadbackProvider,
-                worldName: string.Empty,
+                fallbackMapImageDirectory: string.Empty,
                 snapshot.TerritoryId,
                 marker,
                 staticDir,
@@ -2161,6 +2161,29 @@ internal sealed partial class FateMonitorService
     private static string FormatNullableInt(int? value)
     {
         return value?.ToString(CultureInfo.InvariantCulture) ?? "<null>";
+    }
+
+    /// <summary>
+    /// This is for debug use only. It reads the event's start and duration from the event manager
+    /// and the server time, to compare with the time left that Tick computed. It must run on the
+    /// framework thread.
+    /// </summary>
+    private static unsafe string CaptureFateTimingProbeUnsafe(uint fateId)
+    {
+        var manager = FateManager.Instance();
+        if (manager == null)
+        {
+            return "fatemanager_missing";
+        }
+
+        var fateContext = manager->GetFateById((ushort)fateId);
+        int? startTimeEpoch = fateContext == null ? null : fateContext->StartTimeEpoch;
+        int? duration = fateContext == null ? null : fateContext->Duration;
+        var serverNow = (int)Framework.GetServerTime();
+        int? remaining = startTimeEpoch > 0 && duration > 0
+            ? startTimeEpoch.Value + duration.Value - serverNow
+            : null;
+        return $"start={FormatNullableInt(startTimeEpoch)}, duration={FormatNullableInt(duration)}, server={serverNow}, remaining={FormatNullableInt(remaining)}";
     }
 
     /// <summary>

@@ -32,6 +32,7 @@ public sealed class Plugin : IDalamudPlugin
     private readonly ChatRelayService _chatRelayService;
     private readonly PartyFinderMonitorService _partyFinderMonitorService;
     private readonly SmobTriggerDetectionService _smobTriggerDetectionService;
+    private readonly FateMonitorService _fateMonitorService;
     private int _failedUnlockAttempts;
     private DateTimeOffset? _unlockNextRetryUtc;
 
@@ -45,6 +46,9 @@ public sealed class Plugin : IDalamudPlugin
         IGameGui gameGui,
         IAddonLifecycle addonLifecycle,
         IPartyFinderGui partyFinderGui,
+        IFateTable fateTable,
+        ITextureProvider textureProvider,
+        ITextureReadbackProvider textureReadbackProvider,
         IPluginLog pluginLog)
     {
         _pluginInterface = pluginInterface;
@@ -87,6 +91,22 @@ public sealed class Plugin : IDalamudPlugin
             presenceQueryService,
             pluginLog,
             GetConfiguration);
+        _fateMonitorService = new FateMonitorService(
+            fateTable,
+            framework,
+            clientState,
+            gameGui,
+            objectTable,
+            dataManager,
+            textureProvider,
+            textureReadbackProvider,
+            pluginInterface,
+            _webhookClient,
+            highlightNotificationService,
+            notificationPermissionService,
+            presenceQueryService,
+            pluginLog,
+            GetConfiguration);
 
         _configurationWindow = new ConfigurationWindow(
             _configuration,
@@ -94,7 +114,7 @@ public sealed class Plugin : IDalamudPlugin
             () => { },
             () => { },
             () => SendTestNotification(_configuration.ChatRelayWebhookUrl, "Chat relay"),
-            () => { },
+            () => SendTestNotification(_configuration.FateWebhookUrl, "FATE"),
             () => { },
             () => _configuration.AccessUnlockedOnce,
             TryUnlock,
@@ -162,6 +182,7 @@ public sealed class Plugin : IDalamudPlugin
         _chatRelayService.Tick();
         _partyFinderMonitorService.Tick();
         _smobTriggerDetectionService.Tick();
+        _fateMonitorService.Tick();
     }
 
     private void OnLogin() => _spreadsheetSyncService.RequestOnlineSync("login", force: true, resetStayStart: true);

@@ -57,6 +57,8 @@ internal sealed class Host
         chat TYPE SENDER TEXT...      (TYPE: Say, Yell, Shout, StandardEmote, NoviceNetwork, SystemMessage, ...)
         log ID SOURCE|- TARGET|- [PARAM...]   (a player entity is NAME@WORLD)
         listing ID CATEGORY WORLD TERRITORY HOST DESCRIPTION...
+        fate add ID NAME X Y Z [OPTIONS] | fate set ID OPTIONS | fate remove ID
+                                      (in the current area; OPTIONS: progress=N left=SECONDS name=NAME pos=X,Y,Z)
         addon show|hide NAME | addon button NAME ID | addon strings INDEX A,B,C | addon selectstring A,B,C
         addon click NAME INDEX        (the player clicks entry INDEX) | lobby NAME:CONTENTID:HOMEWORLDID,...
         frames N | wait MS
@@ -155,6 +157,9 @@ internal sealed class Host
             case "addon":
                 RunAddon(words);
                 break;
+            case "fate":
+                RunFate(words);
+                break;
             case "lobby":
                 GameMemory.SetLobbyCharacters(words[1].Split(',').Select(c => c.Split(':')).Select(p => (ulong.Parse(p[1]), p[0].Replace('_', ' '), (ushort)uint.Parse(p[2]))).ToArray());
                 break;
@@ -248,6 +253,40 @@ internal sealed class Host
             case "click":
                 _framework.ClickAddon(words[2], int.Parse(words[3]));
                 break;
+        }
+    }
+
+    private void RunFate(string[] words)
+    {
+        var id = ushort.Parse(words[2]);
+        switch (words[1])
+        {
+            case "add":
+                var added = new StandInFate(id, words[3].Replace('_', ' '), _framework.TerritoryType) { Position = Vector(words, 4) };
+                ApplyFateOptions(added, words.Skip(7));
+                _framework.Fates.Add(added);
+                break;
+            case "set":
+                ApplyFateOptions(_framework.Fates.OfType<StandInFate>().First(f => f.FateId == id), words.Skip(3));
+                break;
+            case "remove":
+                _framework.Fates.RemoveAll(f => f.FateId == id);
+                break;
+        }
+    }
+
+    private static void ApplyFateOptions(StandInFate fate, IEnumerable<string> options)
+    {
+        foreach (var option in options)
+        {
+            var (key, value) = (option.Split('=')[0], option.Split('=')[1]);
+            switch (key)
+            {
+                case "progress": fate.Progress = byte.Parse(value); break;
+                case "left": fate.SetSecondsLeft(int.Parse(value)); break;
+                case "name": fate.Name = value.Replace('_', ' '); break;
+                case "pos": fate.Position = Vector(value.Split(','), 0); break;
+            }
         }
     }
 

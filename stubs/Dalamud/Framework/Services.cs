@@ -81,6 +81,8 @@ namespace Dalamud.Plugin.Services
     public interface IGameGui
     {
         Dalamud.Game.NativeWrapper.AtkUnitBasePtr GetAddonByName(string name, int index = 1);
+
+        unsafe T* GetAddonByName<T>(string name, int index = 1) where T : unmanaged => (T*)GetAddonByName(name, index).Address;
     }
 
     public interface IAddonLifecycle

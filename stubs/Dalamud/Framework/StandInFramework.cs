@@ -105,11 +105,12 @@ public sealed class StandInFramework :
 
     public event IFramework.OnUpdateDelegate? Update;
 
-    /// <summary>One game frame: the framework's update, then the UI draw.</summary>
+    /// <summary>One game frame: the FATE manager takes the FATE table, the framework's update, then the UI draw.</summary>
     public void RunFrame()
     {
         lock (_frameLock)
         {
+            GameMemory.SetFates(Fates.Select(f => f.Address).ToArray());
             Update?.Invoke(this);
             Dalamud.Bindings.ImGui.ImGuiStandIn.BeginFrame();
             Draw?.Invoke();

@@ -8,6 +8,9 @@ using Dalamud.Game.ClientState.Objects.SubKinds;
 using Dalamud.Game.ClientState.Objects.Types;
 using Dalamud.Game.Gui.PartyFinder.Types;
 using Dalamud.Game.Text.SeStringHandling;
+using FFXIVClientStructs.FFXIV.Client.Game.Fate;
+using FFXIVClientStructs.FFXIV.Client.System.Framework;
+using FFXIVClientStructs.StandIn;
 using Lumina.Data;
 using Lumina.Excel;
 using Lumina.Excel.Sheets;
@@ -61,19 +64,34 @@ public sealed class StandInNpc : StandInCharacter, IBattleNpc
     public BattleNpcSubKind BattleNpcKind => (BattleNpcSubKind)SubKind;
 }
 
-public sealed class StandInFate(ushort fateId, string name, ushort territoryId) : IFate
+/// <summary>A FATE of the table; its timing lives in its FateContext, the game's FATE manager entry (GameMemory).</summary>
+public sealed unsafe class StandInFate : IFate
 {
-    public ushort FateId { get; } = fateId;
-    public SeString Name { get; set; } = name;
+    private readonly FateContext* _context = GameMemory.Alloc<FateContext>();
+
+    public StandInFate(ushort fateId, string name, ushort territoryId)
+    {
+        Name = name;
+        TerritoryType = new(territoryId, Language.English);
+        _context->FateId = fateId;
+        _context->Duration = 900;
+        _context->StartTimeEpoch = (int)Framework.GetServerTime();
+    }
+
+    public ushort FateId => _context->FateId;
+    public SeString Name { get; set; }
     public FateState State { get; set; } = FateState.Running;
     public byte Progress { get; set; }
-    public long TimeRemaining { get; set; } = 900;
-    public long StartTimeEpoch { get; set; } = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
-    public short Duration { get; set; } = 900;
+    public long TimeRemaining => Math.Max(0, StartTimeEpoch + Duration - Framework.GetServerTime());
+    public long StartTimeEpoch { get => _context->StartTimeEpoch; set => _context->StartTimeEpoch = (int)value; }
+    public short Duration { get => _context->Duration; set => _context->Duration = value; }
     public Vector3 Position { get; set; }
     public float Radius { get; set; } = 20;
-    public RowRef<TerritoryType> TerritoryType { get; } = new(territoryId, Language.English);
-    public nint Address => FateId;
+    public RowRef<TerritoryType> TerritoryType { get; }
+    public nint Address => (nint)_context;
+
+    /// <summary>Sets the start so that the FATE has that many seconds left by the server clock.</summary>
+    public void SetSecondsLeft(int seconds) => StartTimeEpoch = Framework.GetServerTime() + seconds - Duration;
 }
 
 public sealed class StandInLogEntity(string name, bool isPlayer, uint homeWorldId) : ILogMessageEntity
