@@ -35,6 +35,7 @@ public sealed class Plugin : IDalamudPlugin
     private readonly ClientStateNotificationService _clientStateNotificationService;
     private readonly CharacterTrackingService _characterTrackingService;
     private readonly UserWatchService _userWatchService;
+    private readonly FateMonitorService _fateMonitorService;
     private int _failedUnlockAttempts;
     private DateTimeOffset? _unlockNextRetryUtc;
 
@@ -48,6 +49,9 @@ public sealed class Plugin : IDalamudPlugin
         IGameGui gameGui,
         IAddonLifecycle addonLifecycle,
         IPartyFinderGui partyFinderGui,
+        IFateTable fateTable,
+        ITextureProvider textureProvider,
+        ITextureReadbackProvider textureReadbackProvider,
         IPluginLog pluginLog)
     {
         _pluginInterface = pluginInterface;
@@ -98,6 +102,22 @@ public sealed class Plugin : IDalamudPlugin
             GetConfiguration);
         _characterTrackingService = new CharacterTrackingService(clientState, objectTable, dataManager, _webhookClient, highlightNotificationService, pluginLog, GetConfiguration);
         _userWatchService = new UserWatchService(_webhookClient, pluginLog, clientState, objectTable, dataManager, GetConfiguration);
+        _fateMonitorService = new FateMonitorService(
+            fateTable,
+            framework,
+            clientState,
+            gameGui,
+            objectTable,
+            dataManager,
+            textureProvider,
+            textureReadbackProvider,
+            pluginInterface,
+            _webhookClient,
+            highlightNotificationService,
+            notificationPermissionService,
+            presenceQueryService,
+            pluginLog,
+            GetConfiguration);
 
         _configurationWindow = new ConfigurationWindow(
             _configuration,
@@ -105,7 +125,7 @@ public sealed class Plugin : IDalamudPlugin
             () => { },
             () => SendTestNotification(_configuration.CharacterTrackingWebhookUrl, "Character tracking"),
             () => SendTestNotification(_configuration.ChatRelayWebhookUrl, "Chat relay"),
-            () => { },
+            () => SendTestNotification(_configuration.FateWebhookUrl, "FATE"),
             () => Array.ForEach(UserWatchParser.Parse(_configuration.UserWatchEntries), entry => SendTestNotification(entry.WebhookUrl, $"User watch ({entry.DisplayName})")),
             () => _configuration.AccessUnlockedOnce,
             TryUnlock,
@@ -183,6 +203,7 @@ public sealed class Plugin : IDalamudPlugin
         _smobTriggerDetectionService.Tick();
         _characterTrackingService.Tick();
         _userWatchService.Tick();
+        _fateMonitorService.Tick();
     }
 
     private void OnLogin() => _spreadsheetSyncService.RequestOnlineSync("login", force: true, resetStayStart: true);
