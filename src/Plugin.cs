@@ -68,10 +68,11 @@ public sealed class Plugin : IDalamudPlugin
         var notificationPermissionService = new NotificationPermissionService(pluginLog, GetConfiguration);
         var presenceQueryService = new PresenceQueryService(pluginLog, GetConfiguration);
         var highlightNotificationService = new HighlightNotificationService(_webhookClient, pluginLog, GetConfiguration);
+        var gamePresenceProvider = new DalamudGamePresenceProvider(clientState, objectTable, dataManager);
         _disconnectReloginService = new DisconnectReloginService(dataManager, gameGui, addonLifecycle, pluginLog, GetConfiguration, SaveConfiguration);
         _spreadsheetSyncService = new SpreadsheetSyncService(
             new AppsScriptSpreadsheetClient(GetConfiguration),
-            new DalamudGamePresenceProvider(clientState, objectTable, dataManager),
+            gamePresenceProvider,
             pluginLog,
             GetConfiguration);
         _chatRelayService = new ChatRelayService(_webhookClient, pluginLog, clientState, objectTable, dataManager, GetConfiguration);
@@ -95,7 +96,7 @@ public sealed class Plugin : IDalamudPlugin
             pluginLog,
             GetConfiguration);
         _clientStateNotificationService = new ClientStateNotificationService(
-            new DalamudGamePresenceProvider(clientState, objectTable, dataManager),
+            gamePresenceProvider,
             _webhookClient,
             highlightNotificationService,
             pluginLog,
