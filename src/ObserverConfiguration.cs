@@ -46,6 +46,9 @@ public sealed class ObserverConfiguration : IPluginConfiguration
 
     public string SmobMarkerDefinitions { get; set; } = string.Empty;
 
+    /// <summary>The site whose index page and main script list the hunt marks by rank (S-mob alerts and the Sonar fallback read it).</summary>
+    public string HuntNameSourceBaseUrl { get; set; } = "https://faloop.app/";
+
     public SmobWorldFilterModeType SmobWorldFilterMode { get; set; } = SmobWorldFilterModeType.HomeWorldOnly;
 
     public string SmobSpecificWorldNamesCsv { get; set; } = string.Empty;

@@ -1,4 +1,5 @@
 using Dalamud.Game;
+using Dalamud.Game.Command;
 using Dalamud.Interface.Windowing;
 using Dalamud.Plugin;
 using Dalamud.Plugin.Services;
@@ -14,6 +15,7 @@ public sealed class Plugin : IDalamudPlugin
 {
     /// <summary>Failed unlock tries allowed before the key entry is locked for UnlockCooldown.</summary>
     private const int UnlockAttemptsBeforeCooldown = 3;
+    private const string CommandName = "/hvw";
     private static readonly TimeSpan UnlockCooldown = TimeSpan.FromSeconds(30);
 
     private readonly IDalamudPluginInterface _pluginInterface;
@@ -23,6 +25,7 @@ public sealed class Plugin : IDalamudPlugin
     private readonly IChatGui _chatGui;
     private readonly IDataManager _dataManager;
     private readonly IPluginLog _pluginLog;
+    private readonly ICommandManager _commandManager;
     private readonly ObserverConfiguration _configuration;
     private readonly WindowSystem _windowSystem = new("HuntVoidWatcher");
     private readonly ConfigurationWindow _configurationWindow;
@@ -32,6 +35,9 @@ public sealed class Plugin : IDalamudPlugin
     private readonly ChatRelayService _chatRelayService;
     private readonly PartyFinderMonitorService _partyFinderMonitorService;
     private readonly SmobTriggerDetectionService _smobTriggerDetectionService;
+    private readonly SmobAlertService _smobAlertService;
+    private readonly SonarFallbackService _sonarFallbackService;
+    private readonly AreaSearchCompactWindow _areaSearchCompactWindow;
     private int _failedUnlockAttempts;
     private DateTimeOffset? _unlockNextRetryUtc;
 
@@ -45,6 +51,10 @@ public sealed class Plugin : IDalamudPlugin
         IGameGui gameGui,
         IAddonLifecycle addonLifecycle,
         IPartyFinderGui partyFinderGui,
+        ITextureProvider textureProvider,
+        ITextureReadbackProvider textureReadbackProvider,
+        ISigScanner sigScanner,
+        ICommandManager commandManager,
         IPluginLog pluginLog)
     {
         _pluginInterface = pluginInterface;
@@ -54,9 +64,12 @@ public sealed class Plugin : IDalamudPlugin
         _chatGui = chatGui;
         _dataManager = dataManager;
         _pluginLog = pluginLog;
+        _commandManager = commandManager;
         _configuration = pluginInterface.GetPluginConfig() as ObserverConfiguration ?? new ObserverConfiguration();
         _configuration.Clamp();
         SaveConfiguration();
+        SmobMapRenderer.DeleteGeneratedMapFilesInDirectory(Path.Combine(pluginInterface.ConfigDirectory.FullName, "SmobMaps"), pluginLog);
+        SmobMapRenderer.DeleteGeneratedMapFilesInDirectory(Path.Combine(pluginInterface.ConfigDirectory.FullName, "FateMaps"), pluginLog);
 
         var notificationPermissionService = new NotificationPermissionService(pluginLog, GetConfiguration);
         var presenceQueryService = new PresenceQueryService(pluginLog, GetConfiguration);
@@ -87,11 +100,40 @@ public sealed class Plugin : IDalamudPlugin
             presenceQueryService,
             pluginLog,
             GetConfiguration);
+        _smobAlertService = new SmobAlertService(
+            framework,
+            clientState,
+            objectTable,
+            dataManager,
+            textureProvider,
+            textureReadbackProvider,
+            pluginInterface,
+            sigScanner,
+            _webhookClient,
+            highlightNotificationService,
+            notificationPermissionService,
+            presenceQueryService,
+            pluginLog,
+            GetConfiguration);
+        _sonarFallbackService = new SonarFallbackService(
+            clientState,
+            objectTable,
+            dataManager,
+            framework,
+            pluginInterface,
+            textureProvider,
+            textureReadbackProvider,
+            _webhookClient,
+            highlightNotificationService,
+            notificationPermissionService,
+            presenceQueryService,
+            pluginLog,
+            GetConfiguration);
 
         _configurationWindow = new ConfigurationWindow(
             _configuration,
             OnConfigurationSaved,
-            () => { },
+            SendSmobTestNotification,
             () => { },
             () => SendTestNotification(_configuration.ChatRelayWebhookUrl, "Chat relay"),
             () => { },
@@ -103,6 +145,8 @@ public sealed class Plugin : IDalamudPlugin
             LoadSelectableWorlds(),
             LoadSelectableFates());
         _windowSystem.AddWindow(_configurationWindow);
+        _areaSearchCompactWindow = new AreaSearchCompactWindow(_configuration, SaveConfiguration, OpenConfigurationWindow, _smobAlertService.GetAreaSearchControlState);
+        _windowSystem.AddWindow(_areaSearchCompactWindow);
 
         _pluginInterface.UiBuilder.Draw += _windowSystem.Draw;
         _pluginInterface.UiBuilder.OpenConfigUi += OpenConfigurationWindow;
@@ -110,16 +154,26 @@ public sealed class Plugin : IDalamudPlugin
         _clientState.Login += OnLogin;
         _clientState.Logout += OnLogout;
         _clientState.TerritoryChanged += OnTerritoryChanged;
+        _clientState.Logout += _smobAlertService.OnLogout;
+        _clientState.TerritoryChanged += _smobAlertService.OnTerritoryChanged;
         _chatGui.ChatMessage += _chatRelayService.OnChatMessage;
         _chatGui.ChatMessage += _smobTriggerDetectionService.OnChatMessage;
         _chatGui.LogMessage += _smobTriggerDetectionService.OnLogMessage;
+        _chatGui.ChatMessage += _smobAlertService.OnChatMessage;
+        _chatGui.ChatMessage += _sonarFallbackService.OnChatMessage;
+        _commandManager.AddHandler(CommandName, new CommandInfo(OnCommand) { HelpMessage = "Opens the settings; \"smoblist\" and \"npcsnapshot\" write the hunt candidate list and the nearby battle NPCs to files." });
     }
 
     public void Dispose()
     {
+        _commandManager.RemoveHandler(CommandName);
+        _chatGui.ChatMessage -= _sonarFallbackService.OnChatMessage;
+        _chatGui.ChatMessage -= _smobAlertService.OnChatMessage;
         _chatGui.LogMessage -= _smobTriggerDetectionService.OnLogMessage;
         _chatGui.ChatMessage -= _smobTriggerDetectionService.OnChatMessage;
         _chatGui.ChatMessage -= _chatRelayService.OnChatMessage;
+        _clientState.TerritoryChanged -= _smobAlertService.OnTerritoryChanged;
+        _clientState.Logout -= _smobAlertService.OnLogout;
         _clientState.TerritoryChanged -= OnTerritoryChanged;
         _clientState.Logout -= OnLogout;
         _clientState.Login -= OnLogin;
@@ -132,6 +186,7 @@ public sealed class Plugin : IDalamudPlugin
         _spreadsheetSyncService.Dispose();
         _partyFinderMonitorService.Dispose();
         _disconnectReloginService.Dispose();
+        _smobAlertService.Dispose();
     }
 
     private ObserverConfiguration GetConfiguration() => _configuration;
@@ -162,6 +217,9 @@ public sealed class Plugin : IDalamudPlugin
         _chatRelayService.Tick();
         _partyFinderMonitorService.Tick();
         _smobTriggerDetectionService.Tick();
+        _smobAlertService.Tick();
+        _sonarFallbackService.Tick();
+        _areaSearchCompactWindow.IsOpen = _configuration.ShowAreaSearchCompactOverlay;
     }
 
     private void OnLogin() => _spreadsheetSyncService.RequestOnlineSync("login", force: true, resetStayStart: true);
@@ -220,6 +278,44 @@ public sealed class Plugin : IDalamudPlugin
         _dataManager.GetExcelSheet<Fate>()
             .Select(fate => new SelectableFateEntry(fate.RowId, fate.Name.ToString(), string.Empty))
             .ToArray();
+
+    /// <summary>
+    /// /hvw opens the settings; "smoblist" and "npcsnapshot" write the hunt candidate lists and the
+    /// battle NPCs around the player to files and print where.
+    /// </summary>
+    private void OnCommand(string command, string arguments)
+    {
+        switch (arguments.Trim().ToLowerInvariant())
+        {
+            case "":
+                OpenConfigurationWindow();
+                break;
+            case "smoblist":
+                _chatGui.Print($"[HuntVoidWatcher] Hunt candidate list written: {_smobAlertService.ExportSmobNameList()}");
+                break;
+            case "npcsnapshot":
+                _chatGui.Print($"[HuntVoidWatcher] Battle NPC snapshot written: {_smobAlertService.ExportCurrentBattleNpcSnapshot()}");
+                break;
+            default:
+                _chatGui.Print($"[HuntVoidWatcher] Unknown argument \"{arguments}\". Use {CommandName}, {CommandName} smoblist or {CommandName} npcsnapshot.");
+                break;
+        }
+    }
+
+    /// <summary>The S-mob tab's test: a map with the player's marker to the S-mob webhook, then the area search follow-up.</summary>
+    private void SendSmobTestNotification() =>
+        _ = Task.Run(async () =>
+        {
+            try
+            {
+                await _smobAlertService.SendTestNotificationWithMapAsync();
+                _pluginLog.Information("S-mob test notification sent.");
+            }
+            catch (Exception ex)
+            {
+                _pluginLog.Warning(ex, "S-mob test notification failed.");
+            }
+        });
 
     private void SendTestNotification(string webhookUrl, string label)
     {

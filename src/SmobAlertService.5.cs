@@ -1,5 +1,6 @@
 using Dalamud.Game;
 using Dalamud.Plugin.Services;
+using Dalamud.Utility;
 using System.Collections.Concurrent;
 using Lumina.Excel.Sheets;
 using Dalamud.IoC;
@@ -275,13 +276,13 @@ internal sealed partial class SmobAlertService
         const int displayLimit = 200;
         // Reliable entries sort first and ties are ordered by name. Truncation happens after
         // sorting, so unreliable entries are dropped first.
-        var lines = players
+        var shownPlayers = players
             .OrderByDescending(static p => p.IsReliable)
             .ThenBy(static p => p.PlayerName, StringComparer.OrdinalIgnoreCase)
             .Take(displayLimit)
             .ToArray();
 
-        lines = lines
+        var lines = shownPlayers
             .Select(p => FormatLocationForDisplay(p, territoryName, lang))
             .ToArray();
 
@@ -924,6 +925,247 @@ internal sealed partial class SmobAlertService
             state = default;
             return false;
         }
+    }
+
+    private static readonly TimeSpan InfoProxyPollTimeout = TimeSpan.FromSeconds(5);
+    private static readonly TimeSpan InfoProxyPollInterval = TimeSpan.FromMilliseconds(250);
+
+    /// <summary>
+    /// The area search command of each client language, in the order English, German, French,
+    /// Japanese; only the client's own command unless every language is to be tried.
+    /// </summary>
+    private string[] GetAreaSearchCommands(ObserverConfiguration.AreaSearchLanguageModeType mode)
+    {
+        (ClientLanguage Language, string Command)[] commands =
+        [
+            (ClientLanguage.English, "/sea"),
+            (ClientLanguage.German, "/suche"),
+            (ClientLanguage.French, "/recherche"),
+            (ClientLanguage.Japanese, "/サーチ")
+        ];
+        if (mode == ObserverConfiguration.AreaSearchLanguageModeType.AllLanguages)
+        {
+            return commands.Select(x => x.Command).ToArray();
+        }
+
+        var language = _clientState.ClientLanguage;
+        return commands.Where(x => x.Language == language).Select(x => x.Command).DefaultIfEmpty("/sea").ToArray();
+    }
+
+    private InfoProxyBaseline CaptureInfoProxyBaselineUnsafe()
+    {
+        var state = CaptureInfoProxyStateUnsafe();
+        return new InfoProxyBaseline(state.DataSize, state.CurrentRequestId, state.NextRequestId, state.Fingerprint, state.ContentFingerprint);
+    }
+
+    /// <summary>
+    /// After an executed command, polls the search results until a request newer than the
+    /// baseline has answered with other data, or the poll time runs out; without one, the results
+    /// already held (a /sea run by hand) are read once.
+    /// </summary>
+    private async Task<InfoProxyPollResult> WaitAndCaptureInfoProxyPlayersAsync(bool enableDebugLog, InfoProxyBaseline baseline, bool commandExecuted)
+    {
+        var deadline = DateTimeOffset.UtcNow + (commandExecuted ? InfoProxyPollTimeout : TimeSpan.Zero);
+        var requestChanged = false;
+        var dataSizeChanged = false;
+        var contentChanged = false;
+        while (true)
+        {
+            var state = await _framework.RunOnFrameworkThread(CaptureInfoProxyStateUnsafe);
+            requestChanged |= state.CurrentRequestId != baseline.CurrentRequestId || state.NextRequestId != baseline.NextRequestId;
+            dataSizeChanged |= state.DataSize != baseline.DataSize;
+            contentChanged |= state.ContentFingerprint != baseline.ContentFingerprint;
+            var fresh = !state.InProgress && requestChanged && (dataSizeChanged || contentChanged);
+            if (fresh || DateTimeOffset.UtcNow >= deadline)
+            {
+                if (enableDebugLog)
+                {
+                    _pluginLog.Debug(
+                        "InfoProxy poll finished. fresh={Fresh}, players={Players}, size={Size}, cur={Cur}, next={Next}, fp=0x{Fp:X}, content=0x{Content:X}",
+                        fresh,
+                        state.Players.Length,
+                        state.DataSize,
+                        state.CurrentRequestId,
+                        state.NextRequestId,
+                        state.Fingerprint,
+                        state.ContentFingerprint);
+                }
+
+                return new InfoProxyPollResult(state.Players, fresh, requestChanged, dataSizeChanged, contentChanged);
+            }
+
+            await Task.Delay(InfoProxyPollInterval);
+        }
+    }
+
+    /// <summary>
+    /// Reads the search results: each entry's name (a trailing "@world/location" id pair is cut
+    /// off and used when the ids are missing), world, location and online statuses, with both
+    /// fingerprints over what was read.
+    /// </summary>
+    private unsafe InfoProxyState CaptureInfoProxyStateUnsafe()
+    {
+        var proxy = FFXIVClientStructs.FFXIV.Client.UI.Info.InfoProxySearch.Instance();
+        if (proxy is null)
+        {
+            return new InfoProxyState([], 0, false, 0, 0, 0, 0);
+        }
+
+        var list = &proxy->InfoProxyCommonList;
+        var fingerprint = new FingerprintAccumulator();
+        var content = new ContentFingerprintAccumulator();
+        HashUInt(list->DataSize, ref fingerprint);
+        HashUInt(list->EntryCount, ref fingerprint);
+        HashUInt(list->CurrentRequestId, ref fingerprint);
+        HashUInt(list->NextRequestId, ref fingerprint);
+        var selfName = _objectTable.LocalPlayer?.Name.TextValue?.Trim() ?? string.Empty;
+        var players = new List<AreaPlayerSnapshot>();
+        for (var i = 0; list->CharData is not null && i < list->EntryCount; i++)
+        {
+            var entry = list->CharData[i];
+            var rawName = entry.NameString;
+            uint worldId = entry.CurrentWorld != 0 ? entry.CurrentWorld : entry.HomeWorld;
+            uint locationId = entry.Location;
+            if (TryParseInfoProxyNameSuffixIds(rawName, out var suffixWorldId, out var suffixLocationId))
+            {
+                worldId = worldId != 0 ? worldId : suffixWorldId;
+                locationId = locationId != 0 ? locationId : suffixLocationId;
+            }
+
+            var name = StripInfoProxyNameSuffix(rawName);
+            var statuses = string.Join(", ", Enumerable.Range(0, 64)
+                .Where(bit => (entry.State & (1ul << bit)) != 0)
+                .Select(bit => _dataManager.GetExcelSheet<OnlineStatus>().GetRowOrDefault((uint)bit)?.Name.ToString() ?? string.Empty)
+                .Where(IsReadableLookupText));
+            foreach (var value in new[] { name, worldId.ToString(), locationId.ToString(), entry.State.ToString() })
+            {
+                HashString(value, ref fingerprint);
+                HashString(value, ref content);
+            }
+
+            if (!IsReadableLookupText(name))
+            {
+                continue;
+            }
+
+            players.Add(new AreaPlayerSnapshot(
+                name,
+                worldId == 0 ? string.Empty : NormalizeWorldNameForDisplay(GameDataNameResolver.ResolveWorldNameByRowId(_dataManager, worldId)),
+                ResolveLocationNameByRowId(locationId),
+                locationId == 0 ? null : locationId,
+                null,
+                null,
+                string.Equals(name, selfName, StringComparison.OrdinalIgnoreCase),
+                "InfoProxy",
+                statuses,
+                string.Empty));
+        }
+
+        HashUInt((uint)players.Count, ref content);
+        return new InfoProxyState(
+            players.ToArray(),
+            (int)list->DataSize,
+            list->CurrentRequestId != list->NextRequestId,
+            list->CurrentRequestId,
+            list->NextRequestId,
+            fingerprint.hash,
+            content.hash);
+    }
+
+    /// <summary>The players the object table holds, with their map positions in the current area.</summary>
+    private AreaPlayerSnapshot[] CaptureCurrentAreaPlayersFromObjectTable()
+    {
+        uint territoryId = _clientState.TerritoryType;
+        var territoryName = ResolveTerritoryName(territoryId);
+        var localPlayer = _objectTable.LocalPlayer;
+        return _objectTable.PlayerObjects
+            .Select(player =>
+            {
+                var map = MapUtil.GetMapCoordinates(player);
+                var status = player.OnlineStatus.RowId == 0 ? string.Empty : NormalizeInfoProxyValue(player.OnlineStatus);
+                return new AreaPlayerSnapshot(
+                    player.Name.TextValue?.Trim() ?? string.Empty,
+                    GameDataNameResolver.ResolveHomeWorldName(player, _dataManager),
+                    territoryName,
+                    territoryId,
+                    map.X,
+                    map.Y,
+                    ReferenceEquals(player, localPlayer),
+                    "ObjectTable",
+                    status,
+                    string.Empty);
+            })
+            .Where(p => !string.IsNullOrWhiteSpace(p.Name))
+            .ToArray();
+    }
+
+    /// <summary>
+    /// One line per player: "Name@World - Location (x, y) [statuses]"; the location is the
+    /// follow-up's own area name when it is the same place.
+    /// </summary>
+    private string FormatLocationForDisplay(AreaPlayerSnapshot player, string territoryName, ObserverConfiguration.NotificationLanguageType lang)
+    {
+        var location = IsSameLocationAsSelf(player.LocationName, territoryName, player.LocationRowId, _clientState.TerritoryType)
+            ? territoryName
+            : FormatAreaSearchLocationForDisplay(player.LocationName, player.LocationRowId, lang);
+        var world = string.IsNullOrWhiteSpace(player.WorldName) ? "?" : player.WorldName;
+        var position = player.X is { } x && player.Y is { } y ? $" ({x:F1}, {y:F1})" : string.Empty;
+        var statuses = string.IsNullOrWhiteSpace(player.Statuses) ? string.Empty : $" [{player.Statuses}]";
+        return $"{player.PlayerName}@{world} - {location}{position}{statuses}";
+    }
+
+    /// <summary>
+    /// Splits the lines into at most maxChunks messages of at most linesPerChunk lines, each kept
+    /// under Discord's 2000-character limit; the summary leads the first. No lines, no chunks.
+    /// </summary>
+    private static string[] BuildAreaSearchChunks(string summary, string[] lines, int linesPerChunk, int maxChunks)
+    {
+        const int maxChunkLength = 1900;
+        var blocks = new List<List<string>>();
+        var length = summary.Length;
+        foreach (var line in lines)
+        {
+            if (blocks.Count == 0 || blocks[^1].Count >= linesPerChunk || length + line.Length + 1 > maxChunkLength)
+            {
+                if (blocks.Count == maxChunks)
+                {
+                    break;
+                }
+
+                blocks.Add([]);
+                length = blocks.Count == 1 ? summary.Length + 10 : 10;
+            }
+
+            blocks[^1].Add(line);
+            length += line.Length + 1;
+        }
+
+        return blocks
+            .Select((block, i) => (i == 0 ? summary + "\n" : string.Empty) + $"[{i + 1}/{blocks.Count}]\n" + string.Join("\n", block))
+            .ToArray();
+    }
+
+    /// <summary>Saves a PNG of the game window's screen area; null when the window or its rectangle is not found.</summary>
+    private async Task<string?> CaptureGameWindowScreenshotAsync(string outDir, uint territoryId)
+    {
+        var hwnd = ResolveGameWindowHandleForActivation();
+        if (hwnd == IntPtr.Zero || !GetWindowRect(hwnd, out var rect) || rect.Right <= rect.Left || rect.Bottom <= rect.Top)
+        {
+            return null;
+        }
+
+        var path = Path.Combine(outDir, $"area_search_{territoryId}_{DateTimeOffset.UtcNow:yyyyMMdd_HHmmss_fff}.png");
+        await Task.Run(() =>
+        {
+            using var bitmap = new System.Drawing.Bitmap(rect.Right - rect.Left, rect.Bottom - rect.Top);
+            using (var graphics = System.Drawing.Graphics.FromImage(bitmap))
+            {
+                graphics.CopyFromScreen(rect.Left, rect.Top, 0, 0, bitmap.Size);
+            }
+
+            bitmap.Save(path, System.Drawing.Imaging.ImageFormat.Png);
+        });
+        return path;
     }
 
     private static string Localize(ObserverConfiguration.NotificationLanguageType lang, string en, string jp)

@@ -141,6 +141,18 @@ internal sealed partial class SmobAlertService
         };
     }
 
+    /// <summary>The value of a property or field of that name, or null when there is none.</summary>
+    private static object? TryGetMemberValue(object value, string memberName)
+    {
+        var type = value.GetType();
+        if (type.GetProperty(memberName) is { } property)
+        {
+            return property.GetValue(value);
+        }
+
+        return type.GetField(memberName)?.GetValue(value);
+    }
+
     private static bool TryToUInt64(object value, out ulong result)
     {
         switch (value)
@@ -990,7 +1002,7 @@ internal sealed partial class SmobAlertService
     /// </summary>
     private bool IsWorldFilterMatch(ObserverConfiguration config)
     {
-        if (config.SmobWorldFilterMode == ObserverConfiguration.SmobWorldFilterModeType.All)
+        if (config.SmobWorldFilterMode == ObserverConfiguration.SmobWorldFilterModeType.NoFilter)
         {
             return true;
         }

@@ -84,6 +84,34 @@ internal sealed partial class SmobAlertService
     }
 
     /// <summary>
+    /// FNV-1a state of the InfoProxy fingerprint (request ids, sizes and entries); starts at the
+    /// 64-bit offset basis.
+    /// </summary>
+    private struct FingerprintAccumulator
+    {
+        public ulong hash;
+
+        public FingerprintAccumulator()
+        {
+            hash = 14695981039346656037ul;
+        }
+    }
+
+    /// <summary>
+    /// FNV-1a state of the entries alone, so an identical list served under a new request id
+    /// keeps its content fingerprint.
+    /// </summary>
+    private struct ContentFingerprintAccumulator
+    {
+        public ulong hash;
+
+        public ContentFingerprintAccumulator()
+        {
+            hash = 14695981039346656037ul;
+        }
+    }
+
+    /// <summary>
     /// Explicit offsets pin each field to an 8-byte slot, 32 bytes in total. This lets the struct
     /// be passed as a native chat message buffer.
     /// </summary>
@@ -161,11 +189,4 @@ internal sealed partial class SmobAlertService
         uint NextRequestId,
         ulong Fingerprint,
         ulong ContentFingerprint);
-
-    private readonly partial record struct AbMobRecentDetection(
-        uint TerritoryId,
-        string IdentityKey,
-        float MapX,
-        float MapY,
-        DateTimeOffset LastDetectedAtUtc);
 }

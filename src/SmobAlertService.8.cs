@@ -92,7 +92,7 @@ internal sealed partial class SmobAlertService
         public string DetectionMessageId { get; set; }
     }
 
-    private readonly record struct AreaPlayerSnapshot(
+    private readonly partial record struct AreaPlayerSnapshot(
         string Name,
         string WorldName,
         string LocationName,

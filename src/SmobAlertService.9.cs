@@ -1,3 +1,5 @@
+using System.Runtime.InteropServices;
+
 namespace HuntVoidWatcher;
 
 internal sealed partial class SmobAlertService
@@ -14,6 +16,13 @@ internal sealed partial class SmobAlertService
 
     private readonly partial record struct AreaPlayerSnapshot
     {
+        /// <summary>The territory of the entry's location row; 0 when the entry names none.</summary>
+        public uint TerritoryId => LocationRowId ?? 0;
+
+        /// <summary>Both the name and the world read as real text, not ids or placeholders.</summary>
+        public bool IsReliable => IsReadableLookupText(Name) && IsReadableLookupText(WorldName);
+
+        public string PlayerName => Name;
     }
 
     private readonly record struct SmobDetectionSnapshot(
@@ -57,6 +66,42 @@ internal sealed partial class SmobAlertService
 
         public int Bottom;
     }
+
+    [DllImport("user32.dll")]
+    private static extern nint GetForegroundWindow();
+
+    [DllImport("user32.dll")]
+    [return: MarshalAs(UnmanagedType.Bool)]
+    private static extern bool SetForegroundWindow(nint hWnd);
+
+    [DllImport("user32.dll")]
+    [return: MarshalAs(UnmanagedType.Bool)]
+    private static extern bool BringWindowToTop(nint hWnd);
+
+    [DllImport("user32.dll")]
+    [return: MarshalAs(UnmanagedType.Bool)]
+    private static extern bool ShowWindow(nint hWnd, int nCmdShow);
+
+    [DllImport("user32.dll")]
+    [return: MarshalAs(UnmanagedType.Bool)]
+    private static extern bool IsIconic(nint hWnd);
+
+    [DllImport("user32.dll")]
+    private static extern uint GetWindowThreadProcessId(nint hWnd, out uint processId);
+
+    [DllImport("user32.dll")]
+    [return: MarshalAs(UnmanagedType.Bool)]
+    private static extern bool GetWindowRect(nint hWnd, out Rect rect);
+
+    [DllImport("user32.dll")]
+    [return: MarshalAs(UnmanagedType.Bool)]
+    private static extern bool GetLastInputInfo(ref LastInputInfo info);
+
+    [DllImport("xinput1_4.dll", EntryPoint = "XInputGetState")]
+    private static extern uint XInputGetState(uint userIndex, out XInputState state);
+
+    [DllImport("xinput9_1_0.dll", EntryPoint = "XInputGetState")]
+    private static extern uint XInputGetStateLegacy(uint userIndex, out XInputState state);
 
     private struct XInputGamepad
     {

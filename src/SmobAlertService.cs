@@ -2,14 +2,233 @@ using System.Globalization;
 using System.Net.Http;
 using Dalamud.Game.ClientState.Objects.Enums;
 using Dalamud.Game.ClientState.Objects.SubKinds;
+using Dalamud.Game.Text;
+using Dalamud.Game.Text.SeStringHandling;
 using Dalamud.Plugin;
 using Dalamud.Plugin.Services;
 using Lumina.Excel.Sheets;
 
 namespace HuntVoidWatcher;
 
-internal sealed partial class SmobAlertService
+internal sealed partial class SmobAlertService : IDisposable
 {
+    private const int SwRestore = 9;
+    private const int SwShow = 5;
+    private const uint UiSuccess = 0;
+
+    private readonly IFramework _framework;
+    private readonly IClientState _clientState;
+    private readonly IObjectTable _objectTable;
+    private readonly IDataManager _dataManager;
+    private readonly ITextureProvider _textureProvider;
+    private readonly ITextureReadbackProvider _textureReadbackProvider;
+    private readonly IDalamudPluginInterface _pluginInterface;
+    private readonly ISigScanner _sigScanner;
+    private readonly DiscordWebhookClient _webhookClient;
+    private readonly HighlightNotificationService _highlightNotificationService;
+    private readonly NotificationPermissionService _notificationPermissionService;
+    private readonly PresenceQueryService _presenceQueryService;
+    private readonly IPluginLog _pluginLog;
+    private readonly Func<ObserverConfiguration> _getConfig;
+    private readonly Dictionary<ulong, AbMobObservedState> _observedAbMobs = [];
+    private readonly HashSet<ulong> _notifiedObjectIds = [];
+    private readonly Dictionary<HuntRank, List<AbMobRecentDetection>> _recentAbDetections = new()
+    {
+        [HuntRank.A] = [],
+        [HuntRank.B] = []
+    };
+    private readonly bool[] _xInputPacketInitialized = new bool[4];
+    private readonly uint[] _lastXInputPacketNumbers = new uint[4];
+
+    // The nine candidate sets stay null until EnsureSmobCandidatesLoaded first builds them.
+    private HashSet<string>? _smobNameSet;
+    private HashSet<string>? _smobNormalizedNameSet;
+    private HashSet<uint>? _smobNameIdSet;
+    private HashSet<string>? _amobNameSet;
+    private HashSet<string>? _amobNormalizedNameSet;
+    private HashSet<uint>? _amobNameIdSet;
+    private HashSet<string>? _bmobNameSet;
+    private HashSet<string>? _bmobNormalizedNameSet;
+    private HashSet<uint>? _bmobNameIdSet;
+    private int _diagMobHuntRows;
+    private int _diagMobHuntRankRows;
+    private int _diagMobHuntRankNames;
+    private int _diagMobHuntRankNameIds;
+    private int _diagMobHuntFallbackNames;
+    private int _diagNotoriousMonsterNames;
+    private ProcessChatBoxDelegate? _processChatBox;
+    private DateTimeOffset _lastAnyInputObservedAtUtc;
+    private DateTimeOffset _nextInputSampleAtUtc;
+    private DateTimeOffset _nextSkipDebugAtUtc;
+
+    public SmobAlertService(
+        IFramework framework,
+        IClientState clientState,
+        IObjectTable objectTable,
+        IDataManager dataManager,
+        ITextureProvider textureProvider,
+        ITextureReadbackProvider textureReadbackProvider,
+        IDalamudPluginInterface pluginInterface,
+        ISigScanner sigScanner,
+        DiscordWebhookClient webhookClient,
+        HighlightNotificationService highlightNotificationService,
+        NotificationPermissionService notificationPermissionService,
+        PresenceQueryService presenceQueryService,
+        IPluginLog pluginLog,
+        Func<ObserverConfiguration> getConfig)
+    {
+        _framework = framework;
+        _clientState = clientState;
+        _objectTable = objectTable;
+        _dataManager = dataManager;
+        _textureProvider = textureProvider;
+        _textureReadbackProvider = textureReadbackProvider;
+        _pluginInterface = pluginInterface;
+        _sigScanner = sigScanner;
+        _webhookClient = webhookClient;
+        _highlightNotificationService = highlightNotificationService;
+        _notificationPermissionService = notificationPermissionService;
+        _presenceQueryService = presenceQueryService;
+        _pluginLog = pluginLog;
+        _getConfig = getConfig;
+    }
+
+    /// <summary>
+    /// The per-frame scan: every battle NPC that no player owns is matched against the hunt
+    /// candidate lists; a mark of an enabled rank on a world the filter allows is reported once
+    /// per object id (A/B near-duplicates are merged or suppressed) and then observed for
+    /// engaged, defeat and lost updates.
+    /// </summary>
+    public void Tick()
+    {
+        var config = _getConfig();
+        if (!_clientState.IsLoggedIn || _objectTable.LocalPlayer is null || _clientState.TerritoryType == 0)
+        {
+            return;
+        }
+
+        var now = DateTimeOffset.UtcNow;
+        // Checked before the scan, so the candidate lists are never downloaded while every rank
+        // is off.
+        if (!HasAnyHuntAlertEnabled(config))
+        {
+            DebugLogSkipReason(now, config, "Hunt scan skipped: no rank has both its alert and its webhook set.");
+            return;
+        }
+
+        uint territoryId = _clientState.TerritoryType;
+        var seenAbObjectIds = new HashSet<ulong>();
+        foreach (var obj in _objectTable)
+        {
+            if (obj is null || obj.ObjectKind != ObjectKind.BattleNpc || TryGetOwnerObjectId(obj, out _))
+            {
+                continue;
+            }
+
+            var mobName = obj.Name.TextValue?.Trim() ?? string.Empty;
+            var mobNameId = TryGetBattleNpcNameId(obj);
+            var rank = ResolveDetectedRank(
+                mobName,
+                mobNameId,
+                GetSmobNameSet(),
+                GetSmobNormalizedNameSet(),
+                GetSmobNameIdSet(),
+                GetAmobNameSet(),
+                GetAmobNormalizedNameSet(),
+                GetAmobNameIdSet(),
+                GetBmobNameSet(),
+                GetBmobNormalizedNameSet(),
+                GetBmobNameIdSet());
+            if (rank is null)
+            {
+                continue;
+            }
+
+            if (!IsAlertEnabledForRank(config, rank.Value))
+            {
+                DebugLogSkipReason(now, config, $"{GetRankLabel(rank.Value)} skipped: alert disabled. mob={mobName}");
+                continue;
+            }
+
+            if (!IsWorldFilterMatch(config))
+            {
+                DebugLogSkipReason(now, config, $"{GetRankLabel(rank.Value)} skipped: world filter. mob={mobName}, mode={config.SmobWorldFilterMode}");
+                continue;
+            }
+
+            var objectId = obj.GameObjectId;
+            seenAbObjectIds.Add(objectId);
+            if (!_notifiedObjectIds.Contains(objectId) && TryCreateDetectionSnapshotUnsafe(obj, territoryId, out var snapshot))
+            {
+                var webhookUrl = GetWebhookForRank(config, rank.Value);
+                if (TryResumeObservedMobState(objectId, rank.Value, mobName, mobNameId, webhookUrl, snapshot, now, config))
+                {
+                    DebugLogSkipReason(now, config, $"{GetRankLabel(rank.Value)} resumed an earlier detection message. mob={mobName}");
+                }
+                else if (ShouldSuppressNearDuplicateAbNotification(rank.Value, snapshot, config, out var distance))
+                {
+                    // Not marked notified: the mark is checked again next frame and stays
+                    // suppressed while it keeps near the earlier sighting.
+                    DebugLogSkipReason(now, config, $"{GetRankLabel(rank.Value)} near-duplicate suppressed. mob={mobName}, distance={distance:F2}");
+                    continue;
+                }
+                else
+                {
+                    _notifiedObjectIds.Add(objectId);
+                    ObserveAbMobState(obj, objectId, rank.Value, mobName, mobNameId, territoryId, now, config);
+                    var detectedRank = rank.Value;
+                    _ = Task.Run(() => SendHuntNotificationAsync(detectedRank, $"object:{mobName}", snapshot, objectId));
+                    continue;
+                }
+            }
+
+            ObserveAbMobState(obj, objectId, rank.Value, mobName, mobNameId, territoryId, now, config);
+        }
+
+        ProcessAbMobDisappearances(seenAbObjectIds, now, config);
+    }
+
+    /// <summary>
+    /// The game's S-rank spawn system message raises an S alert even when the mark itself is out
+    /// of sight; SendHuntNotificationAsync then promotes an observed S mark when one appears.
+    /// </summary>
+    public void OnChatMessage(XivChatType type, int timestamp, ref SeString sender, ref SeString message, ref bool isHandled)
+    {
+        var config = _getConfig();
+        var text = message.TextValue ?? string.Empty;
+        if (type != XivChatType.SystemMessage || !IsSmobPopMessage(text, _clientState.ClientLanguage))
+        {
+            return;
+        }
+
+        if (!IsAlertEnabledForRank(config, HuntRank.S) || !IsWorldFilterMatch(config))
+        {
+            DebugLogSkipReason(DateTimeOffset.UtcNow, config, "S-mob spawn message skipped: alert disabled or world filter.");
+            return;
+        }
+
+        _ = Task.Run(() => SendHuntNotificationAsync(HuntRank.S, text));
+    }
+
+    public void OnTerritoryChanged(ushort territoryId) => ResetObservedMobs("territory_changed");
+
+    public void OnLogout(int type, int code) => ResetObservedMobs("logout");
+
+    /// <summary>Every observed mark is marked lost, and the lost edits are waited for.</summary>
+    public void Dispose()
+    {
+        var config = _getConfig();
+        MarkAllObservedMobsLost("plugin_unload", config, DateTimeOffset.UtcNow, waitForCompletion: true);
+    }
+
+    /// <summary>Object ids mean nothing outside their area, so every observed mark is lost and forgotten.</summary>
+    private void ResetObservedMobs(string reason)
+    {
+        var config = _getConfig();
+        MarkAllObservedMobsLost(reason, config, DateTimeOffset.UtcNow);
+        ResetAbMobDuplicateTracking(reason, config.EnableDebugLog);
+    }
+
     public async Task SendTestNotificationWithMapAsync(CancellationToken cancellationToken = default)
     {
         var config = _getConfig();
@@ -67,10 +286,10 @@ internal sealed partial class SmobAlertService
             dataManager: _dataManager,
             textureProvider: _textureProvider,
             textureReadbackProvider: _textureReadbackProvider,
-            userMapDirectory: string.Empty,
+            fallbackMapImageDirectory: string.Empty,
             territoryId: territoryId,
             marker: marker,
-            fallbackMapDirectory: fallbackMapDirectory,
+            outputDirectory: fallbackMapDirectory,
             pluginLog: _pluginLog,
             labelFontSize: config.SmobMapLabelFontSize);
         // A render that returns a path but leaves no file on disk is treated the same as a failed
@@ -435,7 +654,8 @@ internal sealed partial class SmobAlertService
             using var client = new HttpClient { Timeout = TimeSpan.FromSeconds(20) };
             // This runs synchronously over the network with a 20 second timeout per request;
             // callers of the Get*Set accessors block until it finishes or fails.
-            var indexHtml = client.GetStringAsync("https://faloop.app/").GetAwaiter().GetResult();
+            var baseUrl = _getConfig().HuntNameSourceBaseUrl;
+            var indexHtml = client.GetStringAsync(baseUrl).GetAwaiter().GetResult();
             // The entry script file name is read from the page markup; if the markup no longer
             // matches this exact tag shape, loading stops and all candidate sets stay empty.
             var mainScriptMatch = System.Text.RegularExpressions.Regex.Match(
@@ -447,7 +667,7 @@ internal sealed partial class SmobAlertService
                 return false;
             }
 
-            var mainUrl = "https://faloop.app/" + mainScriptMatch.Groups["src"].Value;
+            var mainUrl = baseUrl + mainScriptMatch.Groups["src"].Value;
             var mainContent = client.GetStringAsync(mainUrl).GetAwaiter().GetResult();
 
             // Each entry must appear as id, a brace-delimited locale name block, then a quoted

@@ -523,7 +523,7 @@ internal sealed class SonarFallbackService
 
         try
         {
-            var names = await LoadSmobCandidateNamesFromFaloopAsync().ConfigureAwait(false);
+            var names = await LoadSmobCandidateNamesFromFaloopAsync(_getConfig().HuntNameSourceBaseUrl).ConfigureAwait(false);
             lock (_smobCandidateLock)
             {
                 // An empty result becomes null rather than an empty set, so a failed scrape
@@ -558,7 +558,7 @@ internal sealed class SonarFallbackService
     /// entries with id, localized names and rank are pulled from that script. Only S and SS ranks
     /// are kept, and each id is used only once.
     /// </summary>
-    private static async Task<HashSet<string>> LoadSmobCandidateNamesFromFaloopAsync()
+    private static async Task<HashSet<string>> LoadSmobCandidateNamesFromFaloopAsync(string baseUrl)
     {
         var result = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
@@ -567,14 +567,14 @@ internal sealed class SonarFallbackService
             Timeout = TimeSpan.FromSeconds(20)
         };
 
-        var html = await client.GetStringAsync("https://faloop.app/").ConfigureAwait(false);
+        var html = await client.GetStringAsync(baseUrl).ConfigureAwait(false);
         var mainMatch = Regex.Match(html, "<script src=\"(?<src>main\\.[^\"]+\\.js)\" type=\"module\"></script>");
         if (!mainMatch.Success)
         {
             return result;
         }
 
-        var scriptUrl = "https://faloop.app/" + mainMatch.Groups["src"].Value;
+        var scriptUrl = baseUrl + mainMatch.Groups["src"].Value;
         var js = await client.GetStringAsync(scriptUrl).ConfigureAwait(false);
         // This depends on the exact minified layout of the script; any change in field order or
         // quoting yields no matches and so an empty set.

@@ -56,6 +56,7 @@ public sealed partial class StandInServer : IDisposable
         }
 
         var server = new StandInServer(port == 0 ? FreePort() : port, presence, permission);
+        server.LoadHuntSite(root);
         server._listener.Start();
         _ = server.AcceptLoopAsync();
         return server;
@@ -186,6 +187,11 @@ public sealed partial class StandInServer : IDisposable
 
     private Reply Route(string method, string path, string contentType, byte[] body, NameValueCollection query)
     {
+        if (RouteHuntSite(method, path) is { } huntSite)
+        {
+            return huntSite;
+        }
+
         if (WebhookRoute().Match(path) is { Success: true } webhook)
         {
             var id = webhook.Groups["id"].Value;

@@ -7,7 +7,7 @@ using FFXIVClientStructs.FFXIV.Component.GUI;
 
 namespace FFXIVClientStructs.StandIn
 {
-    public static unsafe class GameMemory
+    public static unsafe partial class GameMemory
     {
         private static readonly Dictionary<Type, nint> Singles = [];
         private static readonly Dictionary<string, nint> Addons = new(StringComparer.Ordinal);
