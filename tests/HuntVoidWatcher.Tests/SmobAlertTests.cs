@@ -1,7 +1,9 @@
 using System.Numerics;
+using System.Runtime.InteropServices;
 using Dalamud.Bindings.ImGui;
 using Dalamud.Game.Text;
 using Dalamud.StandIn;
+using FFXIVClientStructs.StandIn;
 using HuntVoidWatcher.StandIns;
 
 namespace HuntVoidWatcher.Tests;
@@ -259,5 +261,142 @@ public sealed class SmobAlertTests : IDisposable
         Assert.Equal(2, paths.Length);
         Assert.Contains("Burfurlur the Canny", File.ReadAllLines(paths[0]));
         Assert.Contains(File.ReadAllLines(paths[1]), line => line.StartsWith("name=\"Storsie\" nameId=10628") && line.Contains("inA=True"));
+    }
+
+    /// <summary>The user32 stand-in's handle: the user last gave input this long ago.</summary>
+    [DllImport("user32.dll")]
+    private static extern void StandInSetIdleMilliseconds(uint milliseconds);
+
+    [Fact]
+    public void SAlertIsFollowedBySeaAndTheSearchResultsInChunks()
+    {
+        using var harness = Load(c =>
+        {
+            c.EnableAreaSearchCommand = true;
+            c.AreaSearchPreCommandDelaySeconds = 0;
+        });
+        harness.Framework.RegisterSignature("*", GameMemory.ChatBoxFunction);
+        Action<string, string> answer = (addon, _) =>
+        {
+            if (addon == "ChatBox")
+                GameMemory.SetSearchResults(Enumerable.Range(1, 45).Select(i => ($"Player {i:D2}", (ushort)72, (ushort)956, 1ul << 47)).ToArray());
+        };
+        GameMemory.Recorded += answer;
+        try
+        {
+            harness.Framework.LogIn(new StandInPlayer("Alisaie Leveilleur", 72, 72), 956);
+            harness.Framework.Objects.Add(new StandInNpc("Burfurlur the Canny", 10617));
+            harness.Frames();
+            WaitUntil(() => _server.Messages("1").Count == 3);
+        }
+        finally
+        {
+            GameMemory.Recorded -= answer;
+        }
+
+        Assert.Equal(["ChatBox: command /sea"], GameMemory.Log);
+        var first = _server.Messages("1")[1].Content.Split('\n');
+        var second = _server.Messages("1")[2].Content.Split('\n');
+        Assert.Contains("Captured: 45", first);
+        Assert.Contains("Data Source: InfoProxy(filtered)", first);
+        Assert.Equal("Player 01@Tonberry - Labyrinthos [Online]", first[first.ToList().IndexOf("[1/2]") + 1]);
+        Assert.Equal(40, first.Length - first.ToList().IndexOf("[1/2]") - 1);
+        Assert.Equal(["[2/2]", "Player 41@Tonberry - Labyrinthos [Online]", "Player 42@Tonberry - Labyrinthos [Online]", "Player 43@Tonberry - Labyrinthos [Online]", "Player 44@Tonberry - Labyrinthos [Online]", "Player 45@Tonberry - Labyrinthos [Online]"], second);
+    }
+
+    [Fact]
+    public void FollowupIsSkippedWhenCommandAndScreenshotAreOffOrPaused()
+    {
+        foreach (var configure in new Action<ObserverConfiguration>[]
+        {
+            _ => { },
+            c =>
+            {
+                c.EnableAreaSearchCommand = true;
+                c.EnableAreaSearchScreenshot = true;
+                c.AreaSearchTemporaryDisableUntilUnixSeconds = DateTimeOffset.UtcNow.AddMinutes(5).ToUnixTimeSeconds();
+            },
+        })
+        {
+            using var server = StandInServer.Start();
+            server.Log = TextWriter.Null;
+            using var harness = Load(c =>
+            {
+                configure(c);
+                c.SmobWebhookUrl = server.BaseUrl + "/api/webhooks/1/token";
+                c.AreaSearchPreCommandDelaySeconds = 0;
+            });
+            harness.Framework.RegisterSignature("*", GameMemory.ChatBoxFunction);
+            harness.Framework.LogIn(new StandInPlayer("Alisaie Leveilleur", 72, 72), 956);
+            harness.Framework.Objects.Add(new StandInNpc("Burfurlur the Canny", 10617));
+            harness.Frames();
+            WaitUntil(() => server.Messages("1").Count == 1);
+            Thread.Sleep(500);
+            Assert.Single(server.Messages("1"));
+            Assert.Empty(GameMemory.Log);
+        }
+    }
+
+    [Fact]
+    public void OverlayTogglesSaveOpenTheSettingsAndKeepADraggedPosition()
+    {
+        StandInSetIdleMilliseconds(300_000);
+        using (var harness = Load())
+        {
+            var lines = harness.Draw();
+            Assert.Contains("  [TextDisabled] Eff:OFF  Pause -", lines);
+
+            ImGuiStandIn.Toggle("Sea");
+            ImGuiStandIn.Toggle("Auto");
+            ImGuiStandIn.Type("Pause m", "30");
+            harness.Draw();
+            ImGuiStandIn.Type("Idle m", "3");
+            ImGuiStandIn.Drag("##HvwAreaSearchCompact", 25, 10);
+            lines = harness.Draw();
+            Assert.Contains("  [TextDisabled] Eff:ON  Pause -", lines);
+            Assert.True(harness.Saved.EnableAreaSearchCommand);
+            Assert.True(harness.Saved.AreaSearchAutoToggleByInputIdle);
+            Assert.Equal(30, harness.Saved.AreaSearchTemporaryDisableMinutes);
+            Assert.Equal(180, harness.Saved.AreaSearchAutoIdleThresholdSeconds);
+
+            ImGuiStandIn.Click("Cog");
+            harness.Draw();
+            Assert.Contains(harness.Draw(), l => l.StartsWith("[Window] HuntVoidWatcher Config"));
+            Thread.Sleep(1100);
+            harness.Draw();
+            Assert.Equal((25f, 10f), (harness.Saved.AreaSearchCompactOverlayPosX, harness.Saved.AreaSearchCompactOverlayPosY));
+        }
+    }
+
+    [Fact]
+    public void ControlStateFollowsPauseAndInputIdleTime()
+    {
+        StandInSetIdleMilliseconds(200_000);
+        using var harness = Load(c =>
+        {
+            c.EnableAreaSearchCommand = true;
+            c.AreaSearchAutoToggleByInputIdle = true;
+        });
+        var lines = harness.Draw();
+        Assert.Contains("  [TextDisabled] Eff:ON  Pause -", lines);
+        Assert.Contains("  [TextDisabled] Idle 200s", lines);
+
+        StandInSetIdleMilliseconds(5_000);
+        lines = harness.Draw();
+        Assert.Contains("  [TextDisabled] Eff:OFF  Pause -", lines);
+        Assert.Contains("  [TextDisabled] Auto OFF (5s)", lines);
+
+        StandInSetIdleMilliseconds(0);
+        ImGuiStandIn.Toggle("Auto");
+        ImGuiStandIn.Click("Pause");
+        harness.Draw();
+        lines = harness.Draw();
+        Assert.Contains("  [TextDisabled] Eff:OFF  Pause 15m", lines);
+        Assert.InRange(harness.Saved.AreaSearchTemporaryDisableUntilUnixSeconds - DateTimeOffset.UtcNow.ToUnixTimeSeconds(), 14 * 60, 15 * 60);
+
+        ImGuiStandIn.Click("Resume");
+        harness.Draw();
+        Assert.Contains("  [TextDisabled] Eff:ON  Pause -", harness.Draw());
+        Assert.Equal(0, harness.Saved.AreaSearchTemporaryDisableUntilUnixSeconds);
     }
 }

@@ -23,6 +23,8 @@ public static class ImGui
     private static Vector2? nextWindowPos;
     private static ImGuiCond nextWindowPosCond;
     private static string currentWindow = "";
+    private static string? draggedWindow;
+    private static Vector2 dragDelta;
 
     internal static void ResetFrame()
     {
@@ -30,6 +32,7 @@ public static class ImGui
         tableColumns.Clear();
         nextWindowPos = null;
         currentWindow = "";
+        draggedWindow = null;
     }
 
     // Windows (called by the Window / WindowSystem stand-in around Draw()).
@@ -53,6 +56,14 @@ public static class ImGui
             windowPositions[name] = Vector2.Zero;
         nextWindowPos = null;
         currentWindow = name;
+        if (ImGuiStandIn.TakeDrag(name) is { } delta)
+        {
+            // The mouse drags the window's body: ImGui moves the window, and the window sees the press and the move.
+            windowPositions[name] += delta;
+            draggedWindow = name;
+            dragDelta = delta;
+        }
+
         ImGuiStandIn.Add($"[Window] {name}");
         ImGuiStandIn.Depth++;
         return true;
@@ -62,7 +73,7 @@ public static class ImGui
 
     public static Vector2 GetWindowPos() => windowPositions.GetValueOrDefault(currentWindow);
 
-    public static bool IsWindowHovered(ImGuiHoveredFlags flags) => false;
+    public static bool IsWindowHovered(ImGuiHoveredFlags flags) => draggedWindow == currentWindow;
 
     public static Vector2 GetContentRegionAvail() => new(800, 600);
 
@@ -253,17 +264,17 @@ public static class ImGui
     public static void Separator() => ImGuiStandIn.Add("[Separator]");
     public static void SetNextItemWidth(float width) { }
 
-    // Input state: no mouse here.
+    // Input state: the mouse only moves in a drag the host scripted (ImGuiStandIn.Drag).
 
     public static bool IsItemHovered() => false;
-    public static bool IsMouseDown(ImGuiMouseButton button) => false;
-    public static ImGuiIOPtr GetIO() => default;
+    public static bool IsMouseDown(ImGuiMouseButton button) => button == ImGuiMouseButton.Left && draggedWindow == currentWindow;
+    public static ImGuiIOPtr GetIO() => draggedWindow == currentWindow ? new ImGuiIOPtr { MouseDelta = dragDelta } : default;
 
     public static void SetClipboardText(string text) => ImGuiStandIn.Clipboard = text;
     public static string GetClipboardText() => ImGuiStandIn.Clipboard;
 }
 
-/// <summary>The IO state the plug-in reads; the mouse never moves here.</summary>
+/// <summary>The IO state the plug-in reads; the mouse moves only in a scripted drag.</summary>
 public struct ImGuiIOPtr
 {
     public Vector2 MouseDelta;

@@ -14,6 +14,7 @@ public static class ImGuiStandIn
 
     private static readonly List<string> lines = new();
     private static readonly List<Pending> pending = new();
+    private static readonly List<(string Window, System.Numerics.Vector2 Delta)> drags = new();
     internal static int Depth;
     internal static int DisabledDepth;
 
@@ -43,7 +44,24 @@ public static class ImGuiStandIn
     public static void SelectTab(string label) => pending.Add(new(ActionKind.SelectTab, label, ""));
     /// <summary>Next Combo with this label selects the item with this label and returns true.</summary>
     public static void Choose(string comboLabel, string itemLabel) => pending.Add(new(ActionKind.Choose, comboLabel, itemLabel));
-    public static void ClearPending() => pending.Clear();
+    /// <summary>On the next draw of the window with this label (or ending with it), the left mouse button holds its
+    /// body and moves by the delta.</summary>
+    public static void Drag(string window, float dx, float dy) => drags.Add((window, new System.Numerics.Vector2(dx, dy)));
+    public static void ClearPending()
+    {
+        pending.Clear();
+        drags.Clear();
+    }
+
+    internal static System.Numerics.Vector2? TakeDrag(string window)
+    {
+        var index = drags.FindIndex(d => Matches(d.Window, window) || window.EndsWith(d.Window, StringComparison.Ordinal));
+        if (index < 0)
+            return null;
+        var delta = drags[index].Delta;
+        drags.RemoveAt(index);
+        return delta;
+    }
 
     internal static void Add(string text)
         => lines.Add(new string(' ', 2 * Math.Max(0, Depth)) + text.Replace("\r\n", "\\n").Replace("\n", "\\n")
