@@ -61,10 +61,14 @@ internal sealed class Host
         addon click NAME INDEX        (the player clicks entry INDEX) | lobby NAME:CONTENTID:HOMEWORLDID,...
         frames N | wait MS
         open | draw | click LABEL | type LABEL TEXT... | tick LABEL | tab LABEL | choose COMBO ITEM
+        slider LABEL... VALUE | drag WINDOW DX DY
+        searchresults NAME@WORLD@TERRITORY[@STATUSID],... | -   (the game's answer to every later chat command, e.g. /sea)
+        idle SECONDS                  (the user last touched keyboard or mouse that long ago)
         command /hvw [ARGS]           | clipboard | saved KEY | help
         """;
 
     private readonly string _configRoot;
+    private (string Name, ushort WorldId, ushort TerritoryId, ulong StatusMask)[]? _searchResults;
     private StandInFramework _framework;
     private Plugin? _plugin;
 
@@ -72,8 +76,17 @@ internal sealed class Host
     {
         _configRoot = configRoot;
         _framework = new StandInFramework(configRoot, Console.Out);
-        GameMemory.Recorded += (addon, action) => Console.WriteLine($"[GAME] {addon}: {action}");
+        GameMemory.Recorded += (addon, action) =>
+        {
+            Console.WriteLine($"[GAME] {addon}: {action}");
+            if (addon == "ChatBox" && _searchResults is not null)
+                GameMemory.SetSearchResults(_searchResults);
+        };
     }
+
+    /// <summary>The user32 stand-in's handle on the last input time.</summary>
+    [System.Runtime.InteropServices.DllImport("user32.dll")]
+    private static extern void StandInSetIdleMilliseconds(uint milliseconds);
 
     public bool Run(string line)
     {
@@ -88,6 +101,7 @@ internal sealed class Host
                 return false;
             case "load":
                 _framework = new StandInFramework(_configRoot, Console.Out);
+                _framework.RegisterSignature("*", GameMemory.ChatBoxFunction);
                 _plugin = _framework.LoadPlugin<Plugin>();
                 Console.WriteLine("plug-in loaded");
                 break;
@@ -194,6 +208,24 @@ internal sealed class Host
                 _framework.RunFrame();
                 _framework.RunFrame();
                 break;
+            case "slider":
+                ImGuiStandIn.Type(string.Join(' ', words[1..^1]), words[^1]);
+                _framework.RunFrame();
+                break;
+            case "drag":
+                ImGuiStandIn.Drag(words[1], float.Parse(words[2], CultureInfo.InvariantCulture), float.Parse(words[3], CultureInfo.InvariantCulture));
+                _framework.RunFrame();
+                break;
+            case "searchresults":
+                _searchResults = words[1] == "-" ? null : words[1].Split(',').Select(e => e.Split('@')).Select(p => (
+                    p[0].Replace('_', ' '),
+                    (ushort)WorldId(p[1]),
+                    ushort.Parse(p[2]),
+                    p.Length > 3 ? 1ul << int.Parse(p[3]) : 0ul)).ToArray();
+                break;
+            case "idle":
+                StandInSetIdleMilliseconds(uint.Parse(words[1]) * 1000);
+                break;
             case "choose":
                 ImGuiStandIn.Choose(words[1], Rest(2));
                 _framework.RunFrame();
@@ -210,7 +242,7 @@ internal sealed class Host
                 break;
         }
 
-        if (ImGuiStandIn.PendingCount > 0 && words[0] is "click" or "type" or "tick" or "choose")
+        if (ImGuiStandIn.PendingCount > 0 && words[0] is "click" or "type" or "tick" or "choose" or "slider")
         {
             Console.WriteLine("! nothing drawn with that label");
             ImGuiStandIn.ClearPending();

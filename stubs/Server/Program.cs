@@ -15,6 +15,7 @@ Console.WriteLine("Use these in the plug-in settings:");
 Console.WriteLine($"  Discord webhook URL (any id/token): {server.BaseUrl}/api/webhooks/100000000000000001/local-token");
 Console.WriteLine($"  Apps Script web app URL (presence): {server.BaseUrl}/macros/s/presence/exec");
 Console.WriteLine($"  Apps Script permission URL:         {server.BaseUrl}/macros/s/permission/exec");
+Console.WriteLine($"  Hunt-mark lists (HuntNameSourceBaseUrl): {server.HuntSiteUrl}");
 Console.WriteLine("  Spreadsheet ID: any text, e.g. local-sheet (S-mob progress sheets from smob-progress.csv are added to each).");
 Console.WriteLine("Press Ctrl+C or close stdin to stop.");
 

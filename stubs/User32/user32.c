@@ -2,10 +2,11 @@
  * Stand-in for Windows' user32.dll on Linux, built to user32.dll.so beside the host's and the tests' output so that
  * [DllImport("user32.dll")] resolves (stubs/Dalamud/Dalamud.csproj builds it with cc). One game window, handle 1 (the
  * framework stand-in's UiBuilder.WindowHandlePtr), owned by this process, in the foreground unless another handle
- * was brought there, at a fixed place on the screen. The last input is "now" until the host sets how long the user
+ * was brought there, at a fixed place on the X display (no place without one). The last input is "now" until the host sets how long the user
  * has been idle (StandInSetIdleMilliseconds).
  */
 #include <stdint.h>
+#include <stdlib.h>
 #include <time.h>
 #include <unistd.h>
 
@@ -49,9 +50,10 @@ uint32_t GetWindowThreadProcessId(intptr_t window, uint32_t *process_id)
     return pid;
 }
 
+/* The window has a place on a screen only when there is one (an X display, e.g. Xvfb). */
 int GetWindowRect(intptr_t window, RECT *rect)
 {
-    if (window == 0 || rect == 0)
+    if (window == 0 || rect == 0 || getenv("DISPLAY") == 0)
         return 0;
     *rect = window_rect;
     return 1;
