@@ -79,13 +79,19 @@ public sealed class SmobAlertTests : IDisposable
             c.BmobWebhookUrl = Webhook("3");
         });
         harness.Framework.LogIn(new StandInPlayer("Alisaie Leveilleur", 72, 72), 956);
+        // The same mark listed twice, a few steps apart, in one frame: the second is suppressed.
         var first = new StandInNpc("Storsie", 10628) { Position = new Vector3(0, 0, 0) };
-        harness.Framework.Objects.AddRange([first, new StandInNpc("Green Archon", 10698) { Position = new Vector3(300, 0, 0) }]);
+        var twin = new StandInNpc("Storsie", 10628) { Position = new Vector3(3, 0, 3) };
+        harness.Framework.Objects.AddRange([first, twin, new StandInNpc("Green Archon", 10698) { Position = new Vector3(300, 0, 0) }]);
         harness.Frames();
         WaitUntil(() => _server.Messages("2").Count == 1 && _server.Messages("3").Count == 1);
+        harness.Frames();
+        Thread.Sleep(300);
+        Assert.Single(_server.Messages("2"));
 
-        // The same mark comes back into view under a new object id a few steps away: its message is taken over.
+        // The mark comes back into view under a new object id a few steps away: its message is taken over.
         harness.Framework.Objects.Remove(first);
+        harness.Framework.Objects.Remove(twin);
         var again = new StandInNpc("Storsie", 10628) { Position = new Vector3(5, 0, 5), CurrentHp = 50_000 };
         harness.Framework.Objects.Add(again);
         harness.Frames();
