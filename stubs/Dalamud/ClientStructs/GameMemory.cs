@@ -110,17 +110,6 @@ namespace FFXIVClientStructs.StandIn
             AddNode(addon, &node->AtkResNode);
         }
 
-        /// <summary>Adds a visible text node to the addon.</summary>
-        public static void AddText(string addonName, uint nodeId, string text)
-        {
-            var node = Alloc<AtkTextNode>();
-            node->AtkResNode.NodeId = nodeId;
-            node->AtkResNode.Type = NodeType.Text;
-            node->AtkResNode.Visible = true;
-            node->NodeText.Value = Utf8(text);
-            AddNode(Addon(addonName), &node->AtkResNode);
-        }
-
         private static void AddNode(AtkUnitBase* addon, AtkResNode* node)
         {
             if (addon->UldManager.NodeListCount >= 64)

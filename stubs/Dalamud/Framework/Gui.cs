@@ -89,7 +89,6 @@ namespace Dalamud.Game.Gui.PartyFinder.Types
 
     public interface IPartyFinderListingEventArgs
     {
-        int BatchNumber { get; }
         bool Visible { get; set; }
     }
 }
@@ -155,25 +154,7 @@ namespace Dalamud.Interface.Windowing
 
         public ImGuiCond PositionCondition { get; set; }
 
-        public void Toggle() => IsOpen = !IsOpen;
-
-        public virtual void OnOpen()
-        {
-        }
-
-        public virtual void OnClose()
-        {
-        }
-
-        public virtual void PreDraw()
-        {
-        }
-
         public abstract void Draw();
-
-        public virtual void PostDraw()
-        {
-        }
     }
 
     /// <summary>Draws its open windows each frame: Begin, Draw, End, as the framework does.</summary>
@@ -183,11 +164,7 @@ namespace Dalamud.Interface.Windowing
 
         public string? Namespace { get; } = @namespace;
 
-        public IReadOnlyList<Window> Windows => _windows;
-
         public void AddWindow(Window window) => _windows.Add(window);
-
-        public void RemoveWindow(Window window) => _windows.Remove(window);
 
         public void RemoveAllWindows() => _windows.Clear();
 
@@ -197,19 +174,14 @@ namespace Dalamud.Interface.Windowing
             {
                 if (!window.IsOpen)
                     continue;
-                window.PreDraw();
                 if (window.Position is { } position)
                     ImGui.SetNextWindowPos(position, window.PositionCondition);
                 var open = true;
                 if (ImGui.Begin(window.WindowName, ref open, window.Flags))
                     window.Draw();
                 ImGui.End();
-                window.PostDraw();
                 if (!open)
-                {
                     window.IsOpen = false;
-                    window.OnClose();
-                }
             }
         }
     }

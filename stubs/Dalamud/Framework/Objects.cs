@@ -46,7 +46,6 @@ namespace Dalamud.Game.ClientState.Objects.Types
     {
         SeString Name { get; }
         ulong GameObjectId { get; }
-        uint EntityId { get; }
         uint OwnerId { get; }
         ObjectKind ObjectKind { get; }
         byte SubKind { get; }

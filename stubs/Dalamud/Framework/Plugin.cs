@@ -36,7 +36,6 @@ namespace Dalamud.Interface
     {
         event Action? Draw;
         event Action? OpenConfigUi;
-        event Action? OpenMainUi;
         nint WindowHandlePtr { get; }
     }
 }

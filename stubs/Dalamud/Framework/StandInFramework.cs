@@ -60,8 +60,6 @@ public sealed class StandInFramework :
 
     public List<IFate> Fates { get; } = [];
 
-    public IReadOnlyDictionary<string, CommandInfo> Commands => _commands;
-
     public DirectoryInfo ConfigDirectory { get; }
 
     public IUiBuilder UiBuilder => this;
@@ -69,8 +67,6 @@ public sealed class StandInFramework :
     public event Action? Draw;
 
     public event Action? OpenConfigUi;
-
-    public event Action? OpenMainUi;
 
     public nint WindowHandlePtr { get; set; } = 1;
 
@@ -118,8 +114,6 @@ public sealed class StandInFramework :
     }
 
     public void RequestOpenConfigUi() => OpenConfigUi?.Invoke();
-
-    public void RequestOpenMainUi() => OpenMainUi?.Invoke();
 
     /// <summary>Runs the work at once, between frames: the frame lock stands for the framework thread.</summary>
     public Task RunOnFrameworkThread(Action action)
@@ -278,15 +272,11 @@ public sealed class StandInFramework :
             listener.Handler(AddonEvent.PostReceiveEvent, args);
     }
 
-    public int ListenerCount => _addonListeners.Count;
-
     // ---- party finder ----
 
     public event IPartyFinderGui.PartyFinderListingEventDelegate? ReceiveListing;
 
     public void ShowListing(IPartyFinderListing listing) => ReceiveListing?.Invoke(listing, new StandInListingEventArgs());
-
-    public int PartyFinderSubscriberCount => ReceiveListing?.GetInvocationList().Length ?? 0;
 
     // ---- FATE table ----
 
@@ -317,8 +307,6 @@ public sealed class StandInFramework :
 
     private sealed class StandInListingEventArgs : IPartyFinderListingEventArgs
     {
-        public int BatchNumber => 0;
-
         public bool Visible { get; set; } = true;
     }
 }

@@ -24,7 +24,6 @@ public abstract class StandInCharacter(string name, ObjectKind kind) : IBattleCh
 
     public SeString Name { get; set; } = name;
     public ulong GameObjectId { get; } = Interlocked.Increment(ref _nextId);
-    public uint EntityId => (uint)GameObjectId;
     public uint OwnerId { get; set; } = 0xE0000000;
     public ObjectKind ObjectKind { get; } = kind;
     public byte SubKind { get; set; }

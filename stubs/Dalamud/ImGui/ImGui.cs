@@ -43,10 +43,6 @@ public static class ImGui
         nextWindowPosCond = cond;
     }
 
-    public static void SetNextWindowSize(Vector2 size, ImGuiCond cond = ImGuiCond.None) { }
-
-    public static void SetNextWindowSizeConstraints(Vector2 sizeMin, Vector2 sizeMax) { }
-
     public static bool Begin(string name, ref bool open, ImGuiWindowFlags flags = ImGuiWindowFlags.None)
     {
         var known = windowPositions.ContainsKey(name);

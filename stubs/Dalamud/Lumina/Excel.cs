@@ -82,10 +82,6 @@ namespace Lumina.Excel
             }
         }
 
-        public int Count => _rows.Count;
-
-        public bool HasRow(uint rowId) => _rows.ContainsKey(rowId);
-
         public bool TryGetRow(uint rowId, out T row) => _rows.TryGetValue(rowId, out row);
 
         public T? GetRowOrDefault(uint rowId) => _rows.TryGetValue(rowId, out var row) ? row : null;
@@ -102,8 +98,6 @@ namespace Lumina.Excel
     public readonly struct RowRef<T>(uint rowId, Language language) where T : struct, IExcelRow<T>
     {
         public uint RowId { get; } = rowId;
-
-        public bool IsValid => GameDataFile.Sheet<T>(language).HasRow(RowId);
 
         public T? ValueNullable => GameDataFile.Sheet<T>(language).GetRowOrDefault(RowId);
 
