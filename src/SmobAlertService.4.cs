@@ -294,6 +294,7 @@ internal sealed partial class SmobAlertService
             // Copying into a new Bitmap gives a drawable surface that does not depend on the
             // loaded file. The base file is deleted in the finally block once this using chain has
             // released it.
+            lock (SmobMapRenderer.DrawingLock)
             using (var baseImage = Image.FromFile(renderedMobMapPath))
             using (var bitmap = new Bitmap(baseImage))
             using (var graphics = Graphics.FromImage(bitmap))

@@ -17,6 +17,12 @@ internal static class SmobMapRenderer
     internal const int MapCalibrationOffsetY = -24;
     private static readonly ConcurrentDictionary<uint, string> PreferredMapPathByTerritory = new();
 
+    /// <summary>
+    /// System.Drawing (libgdiplus off Windows) is not safe when several threads create fonts and
+    /// draw text at once, so every map drawing runs behind this one lock.
+    /// </summary>
+    internal static readonly object DrawingLock = new();
+
     public static async Task<string> RenderMarkedMapAsync(
         IFramework framework,
         IDataManager dataManager,
@@ -49,12 +55,18 @@ internal static class SmobMapRenderer
             pluginLog.Warning(
                 "Map source not found for territory {TerritoryId}. Using placeholder map image for marker test.",
                 territoryId);
-            sourceMapPath = CreatePlaceholderMap(territoryId, outputDirectory);
+            lock (DrawingLock)
+            {
+                sourceMapPath = CreatePlaceholderMap(territoryId, outputDirectory);
+            }
         }
 
         try
         {
-            return RenderMarkedMap(sourceMapPath, territoryId, marker, outputDirectory, labelFontSize);
+            lock (DrawingLock)
+            {
+                return RenderMarkedMap(sourceMapPath, territoryId, marker, outputDirectory, labelFontSize);
+            }
         }
         finally
         {
@@ -264,9 +276,9 @@ internal static class SmobMapRenderer
                 // The wrap is disposed at the end of this iteration's scope, after the PNG has
                 // been written.
                 using var wrap = textureWrap;
-                // Millisecond timestamps keep names unique across renders; the "map_" prefix is
+                // The Guid keeps names unique across renders that run at once; the "map_" prefix is
                 // what lets DeleteGeneratedMapFile remove this file later.
-                var outputPath = Path.Combine(outputDirectory, $"map_{territoryId}_{DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()}.png");
+                var outputPath = Path.Combine(outputDirectory, $"map_{territoryId}_{DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()}_{Guid.NewGuid():N}.png");
                 await textureReadbackProvider.SaveToFileAsync(
                     wrap,
                     pngEncoder.ContainerGuid,
@@ -342,7 +354,7 @@ internal static class SmobMapRenderer
             }
 
             using var disposableWrap = wrap;
-            var outputPath = Path.Combine(outputDirectory, $"map_tex_{territoryId}_{DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()}.png");
+            var outputPath = Path.Combine(outputDirectory, $"map_tex_{territoryId}_{DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()}_{Guid.NewGuid():N}.png");
             await textureReadbackProvider.SaveToFileAsync(
                 disposableWrap,
                 pngContainerGuid,
@@ -911,7 +923,7 @@ internal static class SmobMapRenderer
     /// </summary>
     private static string CreatePlaceholderMap(uint territoryId, string outputDirectory)
     {
-        var outputPath = Path.Combine(outputDirectory, $"map_placeholder_{territoryId}_{DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()}.png");
+        var outputPath = Path.Combine(outputDirectory, $"map_placeholder_{territoryId}_{DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()}_{Guid.NewGuid():N}.png");
         using var bitmap = new Bitmap(1024, 1024);
         using var graphics = Graphics.FromImage(bitmap);
         using var bg = new SolidBrush(Color.FromArgb(255, 24, 28, 36));

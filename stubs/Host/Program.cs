@@ -63,6 +63,7 @@ internal sealed class Host
         addon click NAME INDEX        (the player clicks entry INDEX) | lobby NAME:CONTENTID:HOMEWORLDID,...
         frames N | wait MS
         open | draw | click LABEL | type LABEL TEXT... | tick LABEL | tab LABEL | choose COMBO ITEM
+                                      (type: _ for a space in LABEL, e.g. type Webhook_URL http://...)
         slider LABEL... VALUE | drag WINDOW DX DY
         searchresults NAME@WORLD@TERRITORY[@STATUSID],... | -   (the game's answer to every later chat command, e.g. /sea)
         idle SECONDS                  (the user last touched keyboard or mouse that long ago)
@@ -201,7 +202,7 @@ internal sealed class Host
                 _framework.RunFrame();
                 break;
             case "type":
-                ImGuiStandIn.Type(words[1], Rest(2));
+                ImGuiStandIn.Type(words[1].Replace('_', ' '), Rest(2));
                 _framework.RunFrame();
                 break;
             case "tick":

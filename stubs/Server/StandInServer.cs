@@ -156,6 +156,9 @@ public sealed partial class StandInServer : IDisposable
         try
         {
             context.Response.StatusCode = reply.Status;
+            // HttpListener drops a kept-alive connection after 15 s idle, racing a client that reuses it
+            // (Connection reset by peer mid-request): every answer closes its connection instead.
+            context.Response.KeepAlive = false;
             if (reply.Body.Length > 0)
             {
                 context.Response.ContentType = reply.ContentType;
