@@ -1551,7 +1551,6 @@ function jsonResponse(body) {
             _chatRelayAreaList.Trim(),
             _enableFateMonitoring.ToString(),
             _fateWebhookUrl.Trim(),
-            _fateFilter.Trim(),
             string.Join(",", _selectedFateIds.OrderBy(x => x)),
             string.Join(",", _fateMapNotifyIds.OrderBy(x => x)),
             _customWatchedFates.Trim(),

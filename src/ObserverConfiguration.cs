@@ -248,11 +248,12 @@ public sealed class ObserverConfiguration : IPluginConfiguration
             TrackingLostSeconds = 120;
         }
 
-        // Migration: a legacy seconds value converts only when milliseconds is unset or
-        // non-positive, e.g. 2 seconds becomes 2000 ms; then the 100..30000 bounds apply.
-        if (TrackingSampleMilliseconds <= 0 && TrackingSampleSeconds > 0)
+        // Migration: a legacy seconds value, which only older configs hold, replaces milliseconds
+        // once and is then cleared, e.g. 2 seconds becomes 2000 ms; then the 100..30000 bounds apply.
+        if (TrackingSampleSeconds > 0)
         {
             TrackingSampleMilliseconds = TrackingSampleSeconds * 1000;
+            TrackingSampleSeconds = 0;
         }
 
         if (TrackingSampleMilliseconds < 100)

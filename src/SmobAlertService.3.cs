@@ -575,13 +575,14 @@ internal sealed partial class SmobAlertService
         }
 
         int currentPercent = GetHpPercent(state.CurrentHp, state.MaxHp);
-        // Only a change in the whole HP percent triggers another engaged edit. This stops an edit
-        // being sent every frame at the same HP.
-        if (state.EngagedNotified && state.LastEngagedPercentSent == currentPercent)
+        // Only a change in the whole HP percent triggers another engaged edit, and only once the
+        // previous one has finished. This stops an edit being sent every frame at the same HP.
+        if (state.EngagedUpdateInFlight || (state.EngagedNotified && state.LastEngagedPercentSent == currentPercent))
         {
             return;
         }
 
+        state.EngagedUpdateInFlight = true;
         _ = Task.Run(async () =>
         {
             if (enableDebugLog)
@@ -598,10 +599,17 @@ internal sealed partial class SmobAlertService
 
             // The sent flags are updated only after a successful send, so a failed edit is tried
             // again on a later frame.
-            if (await SendObservedMobEngagedUpdateAsync(state, lang, enableDebugLog))
+            try
             {
-                state.EngagedNotified = true;
-                state.LastEngagedPercentSent = currentPercent;
+                if (await SendObservedMobEngagedUpdateAsync(state, lang, enableDebugLog))
+                {
+                    state.EngagedNotified = true;
+                    state.LastEngagedPercentSent = currentPercent;
+                }
+            }
+            finally
+            {
+                state.EngagedUpdateInFlight = false;
             }
         });
     }

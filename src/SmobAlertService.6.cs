@@ -294,7 +294,7 @@ internal sealed partial class SmobAlertService
         }
 
         var suffix = text[(atIndex + 1)..].Trim();
-        if (Regex.IsMatch(suffix, @"^\s*\d+\s*/\s*\d+\s*$"))
+        if (Regex.IsMatch(suffix, @"^\s*\d+\s*[/／]\s*\d+\s*$"))
         {
             return text[..atIndex].TrimEnd();
         }

@@ -80,6 +80,7 @@ internal sealed partial class SmobAlertService
         /// </summary>
         public DateTimeOffset? LostPendingSinceUtc { get; set; }
         public bool EngagedNotified { get; set; }
+        public bool EngagedUpdateInFlight { get; set; }
         /// <summary>
         /// -1 means no engaged percentage has been sent yet, so any real percentage from 0 to 100
         /// compares as different and triggers the first update.

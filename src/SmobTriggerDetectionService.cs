@@ -192,7 +192,7 @@ internal sealed class SmobTriggerDetectionService
             // Whitelisted players go to the debug webhook instead of the public alert.
             EvaluateRule(state, "safat_hp1", effectiveAllowTrigger && IsTerritoryMatch(territoryName, "クルザス中央高地", "Coerthas Central Highlands") && pc.CurrentHp == 1 && pc.MaxHp > 1, "サファト", "HP1", playerName, playerWorld, currentWorldName, territoryName, territoryId, now, config, whitelisted);
             EvaluateRule(state, "chernobog_death", effectiveAllowTrigger && IsTerritoryMatch(territoryName, "外地ラノシア", "Outer La Noscea") && (pc.CurrentHp == 0 || pc.IsDead), "チェルノボーグ", "死亡", playerName, playerWorld, currentWorldName, territoryName, territoryId, now, config, whitelisted);
-            EvaluateRule(state, "wulgaru_induty", effectiveAllowTrigger && IsTerritoryMatch(territoryName, "East Shroud", "East Shroud") && enteredDuty, "ウルガル", "コンテンツ中", playerName, playerWorld, currentWorldName, territoryName, territoryId, now, config, whitelisted);
+            EvaluateRule(state, "wulgaru_induty", effectiveAllowTrigger && IsTerritoryMatch(territoryName, "黒衣森：東部森林", "East Shroud") && enteredDuty, "ウルガル", "コンテンツ中", playerName, playerWorld, currentWorldName, territoryName, territoryId, now, config, whitelisted);
             EvaluateRule(state, "lampalagua_induty", effectiveAllowTrigger && IsTerritoryMatch(territoryName, "東ザナラーン", "Eastern Thanalan") && enteredDuty, "バルウール", "コンテンツ中", playerName, playerWorld, currentWorldName, territoryName, territoryId, now, config, whitelisted);
             EvaluateRule(state, "zona_seeker_fisher", effectiveAllowTrigger && IsTerritoryMatch(territoryName, "西ザナラーン", "Western Thanalan") && IsJob(jobName, "Fisher", "FSH", "漁師") && playerLevel >= 50, "ゾーナ・シーカー", "漁師 Lv50+", playerName, playerWorld, currentWorldName, territoryName, territoryId, now, config, whitelisted);
             EvaluateRule(state, "theda_fisher", effectiveAllowTrigger && IsTerritoryMatch(territoryName, "黒衣森：北部森林", "North Shroud") && IsJob(jobName, "Fisher", "FSH", "漁師") && playerLevel >= 50, "サウザンドキャスト・セダ", "漁師 Lv50+", playerName, playerWorld, currentWorldName, territoryName, territoryId, now, config, whitelisted);
@@ -338,7 +338,7 @@ internal sealed class SmobTriggerDetectionService
         }
 
         // The leve probe is diagnostic logging only and sends nothing.
-        if (config.EnableDebugLog && IsTerritoryMatch(territoryName, "East Shroud", "Eastern Thanalan") && IsPotentialLeveLogMessage(message))
+        if (config.EnableDebugLog && IsTerritoryMatch(territoryName, "黒衣森：東部森林", "East Shroud", "東ザナラーン", "Eastern Thanalan") && IsPotentialLeveLogMessage(message))
         {
             LogTriggerDiagnostic("leve_probe", territoryId, territoryName, message);
         }

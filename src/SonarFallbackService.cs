@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Text;
 using System.Text.RegularExpressions;
 using Dalamud.Game.Text;
@@ -50,8 +51,8 @@ internal sealed class SonarFallbackService
     private readonly object _pendingLock = new();
     private readonly List<PendingNotification> _pending = [];
     private readonly Dictionary<string, DateTimeOffset> _recentRawLines = new(StringComparer.Ordinal);
-    private readonly Dictionary<string, uint> _territoryIdCache = new(StringComparer.Ordinal);
-    private readonly Dictionary<string, uint> _fateIdCache = new(StringComparer.Ordinal);
+    private readonly ConcurrentDictionary<string, uint> _territoryIdCache = new(StringComparer.Ordinal);
+    private readonly ConcurrentDictionary<string, uint> _fateIdCache = new(StringComparer.Ordinal);
     private readonly object _smobCandidateLock = new();
 
     private HashSet<string>? _smobCandidateNames;

@@ -22,9 +22,11 @@ public sealed class PluginStartTests
         {
             c.HeartbeatMinutes = 1;
             c.ChatRelayWebhookUrl = "http://127.0.0.1:1/api/webhooks/1/t";
+            c.TrackingSampleSeconds = 2;
         }).Load();
 
         Assert.Equal(5, harness.Saved.HeartbeatMinutes);
+        Assert.Equal(2000, harness.Saved.TrackingSampleMilliseconds);
         Assert.Equal("http://127.0.0.1:1/api/webhooks/1/t", harness.Saved.ChatRelayWebhookUrl);
     }
 

@@ -58,9 +58,11 @@ public sealed class SmobAlertTests : IDisposable
         WaitUntil(() => _server.Messages("9").Count > 0);
 
         mark.CurrentHp = 40_000;
-        harness.Frames();
+        harness.Frames(3);
         WaitUntil(() => _server.Messages("1")[0].EmbedsJson.Contains("Engaged"));
         Assert.Contains("Alisaie Leveilleur", _server.Messages("1")[0].EmbedsJson);
+        Thread.Sleep(300);
+        Assert.Equal(1, _server.Messages("1")[0].EditCount);
 
         mark.CurrentHp = 0;
         harness.Frames();

@@ -38,8 +38,10 @@ public abstract class StandInCharacter(string name, ObjectKind kind) : IBattleCh
     public uint ClassJobId { get; set; }
     public uint OnlineStatusId { get; set; }
     public uint NameId { get; set; }
-    public RowRef<ClassJob> ClassJob => new(ClassJobId, Language.English);
-    public RowRef<OnlineStatus> OnlineStatus => new(OnlineStatusId, Language.English);
+    /// <summary>The language the game reads this character's rows in: the client's.</summary>
+    public Language DataLanguage { get; set; } = Language.English;
+    public RowRef<ClassJob> ClassJob => new(ClassJobId, DataLanguage);
+    public RowRef<OnlineStatus> OnlineStatus => new(OnlineStatusId, DataLanguage);
 }
 
 public sealed class StandInPlayer(string name, uint homeWorldId, uint currentWorldId) : StandInCharacter(name, ObjectKind.Player), IPlayerCharacter
