@@ -790,8 +790,8 @@ internal sealed partial class SmobAlertService
             string detectedLabel = Localize(lang, "DetectedAt", "検知時刻");
             // With no snapshot both HP values are 0; IsEngagedHpState then decides the state from
             // 0/0, and the nearby player scan below is skipped because there is no position.
-            uint hpCurrent = (uint)(detectionSnapshot?.CurrentHp ?? 0);
-            uint hpMax = (uint)(detectionSnapshot?.MaxHp ?? 0);
+            uint hpCurrent = detectionSnapshot?.CurrentHp ?? 0;
+            uint hpMax = detectionSnapshot?.MaxHp ?? 0;
             bool initialEngaged = IsEngagedHpState(hpCurrent, hpMax);
             string hpBar = BuildHuntHpBar(hpCurrent, hpMax);
             string hpState = initialEngaged

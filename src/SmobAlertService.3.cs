@@ -61,9 +61,9 @@ internal sealed partial class SmobAlertService
         int markerPixelY = (int)MathF.Round(normalizedY * 1023);
         // A blank mob name falls back to the fixed label "S-MOB" so the snapshot and marker always
         // have a title.
-        var territoryName = string.IsNullOrWhiteSpace(state.Name) ? "S-MOB" : state.Name;
-        var marker = new SmobMarkerDefinition(state.TerritoryId, territoryName, markerPixelX, markerPixelY, normalizedX, normalizedY);
-        return new SmobDetectionSnapshot(territoryName, state.NameId, state.WorldX, state.WorldZ, state.MapX, state.MapY, state.CurrentHp, state.MaxHp, marker)
+        var mobName = string.IsNullOrWhiteSpace(state.Name) ? "S-MOB" : state.Name;
+        var marker = new SmobMarkerDefinition(state.TerritoryId, mobName, markerPixelX, markerPixelY, normalizedX, normalizedY);
+        return new SmobDetectionSnapshot(mobName, state.NameId, state.WorldX, state.WorldZ, state.MapX, state.MapY, state.CurrentHp, state.MaxHp, marker)
         {
             Instance = state.Instance,
             WorldName = state.WorldName
@@ -614,7 +614,7 @@ internal sealed partial class SmobAlertService
         });
     }
 
-    private async Task DeleteObservedDetectionMessageAsync(AbMobDefeatSnapshot snapshot, bool enableDebugLog)
+    private async Task LogDetectionMessageDeleteSkippedAsync(AbMobDefeatSnapshot snapshot, bool enableDebugLog)
     {
         if (!_observedAbMobs.TryGetValue(snapshot.ObjectId, out var state) ||
             string.IsNullOrWhiteSpace(state.DetectionMessageId) ||
@@ -793,10 +793,10 @@ internal sealed partial class SmobAlertService
         float mapRange = GetMapCoordinateRangeForTerritory(state.TerritoryId);
         // A map coordinate of zero or less means the position was never read. It is treated as 1,
         // which puts the marker at the top-left corner instead of a negative offset.
-        float localX = state.MapX > 0 ? state.MapX : 1f;
-        float localY = state.MapY > 0 ? state.MapY : 1f;
-        float normalizedX = Math.Clamp((localX - 1f) / mapRange, 0f, 1f);
-        float normalizedY = Math.Clamp((localY - 1f) / mapRange, 0f, 1f);
+        float mapX = state.MapX > 0 ? state.MapX : 1f;
+        float mapY = state.MapY > 0 ? state.MapY : 1f;
+        float normalizedX = Math.Clamp((mapX - 1f) / mapRange, 0f, 1f);
+        float normalizedY = Math.Clamp((mapY - 1f) / mapRange, 0f, 1f);
         int pixelX = (int)MathF.Round(normalizedX * 1023);
         int pixelY = (int)MathF.Round(normalizedY * 1023);
 

@@ -139,9 +139,9 @@ internal sealed partial class SmobAlertService
                 return;
             }
 
-            // The earlier detection message is deleted only after the permission check allows this
-            // report, so a refused report leaves it in place.
-            await DeleteObservedDetectionMessageAsync(snapshot, enableDebugLog);
+            // The earlier detection message stays in place; once the permission check allows this
+            // report, the skipped delete is logged.
+            await LogDetectionMessageDeleteSkippedAsync(snapshot, enableDebugLog);
 
             var title = Localize(lang, "[Defeat Alert]", "[討伐通知]");
             var detectedAtLabel = Localize(lang, "DetectedAt", "検知時刻");
@@ -673,8 +673,8 @@ internal sealed partial class SmobAlertService
                 worldZ,
                 map.X,
                 map.Y,
-                gameObject is ICharacter chara ? (uint)chara.CurrentHp : 0u,
-                gameObject is ICharacter chara2 ? (uint)chara2.MaxHp : 0u,
+                gameObject is ICharacter chara ? chara.CurrentHp : 0u,
+                gameObject is ICharacter chara2 ? chara2.MaxHp : 0u,
                 marker)
             {
                 Instance = _clientState.Instance,

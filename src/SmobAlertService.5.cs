@@ -278,7 +278,7 @@ internal sealed partial class SmobAlertService
         // sorting, so unreliable entries are dropped first.
         var shownPlayers = players
             .OrderByDescending(static p => p.IsReliable)
-            .ThenBy(static p => p.PlayerName, StringComparer.OrdinalIgnoreCase)
+            .ThenBy(static p => p.Name, StringComparer.OrdinalIgnoreCase)
             .Take(displayLimit)
             .ToArray();
 
@@ -720,11 +720,11 @@ internal sealed partial class SmobAlertService
         // The payload is disposed after the native call returns. The unmanaged block is always
         // freed in finally, and fDeleteOld is false because the block is freshly allocated.
         using var payload = new ChatPayload(commandUtf8);
-        var mem1 = Marshal.AllocHGlobal(400);
+        var messageBuffer = Marshal.AllocHGlobal(400);
         try
         {
-            Marshal.StructureToPtr(payload, mem1, false);
-            processChatBox(uiModule, mem1, IntPtr.Zero, 0);
+            Marshal.StructureToPtr(payload, messageBuffer, false);
+            processChatBox(uiModule, messageBuffer, IntPtr.Zero, 0);
             if (enableDebugLog)
             {
                 _pluginLog.Debug("ProcessChatBox called successfully. command={Command}", command);
@@ -741,7 +741,7 @@ internal sealed partial class SmobAlertService
         }
         finally
         {
-            Marshal.FreeHGlobal(mem1);
+            Marshal.FreeHGlobal(messageBuffer);
         }
     }
 
@@ -904,7 +904,7 @@ internal sealed partial class SmobAlertService
             // The newer XInput export is tried first. A missing DLL, a missing entry point or a
             // non-success result falls through to the legacy export, and any failure there reports
             // no controller.
-            if (XInputGetState(userIndex, out state) == UiSuccess)
+            if (XInputGetState(userIndex, out state) == ErrorSuccess)
             {
                 return true;
             }
@@ -918,7 +918,7 @@ internal sealed partial class SmobAlertService
 
         try
         {
-            return XInputGetStateLegacy(userIndex, out state) == UiSuccess;
+            return XInputGetStateLegacy(userIndex, out state) == ErrorSuccess;
         }
         catch
         {
@@ -1111,7 +1111,7 @@ internal sealed partial class SmobAlertService
         var world = string.IsNullOrWhiteSpace(player.WorldName) ? "?" : player.WorldName;
         var position = player.X is { } x && player.Y is { } y ? $" ({x:F1}, {y:F1})" : string.Empty;
         var statuses = string.IsNullOrWhiteSpace(player.Statuses) ? string.Empty : $" [{player.Statuses}]";
-        return $"{player.PlayerName}@{world} - {location}{position}{statuses}";
+        return $"{player.Name}@{world} - {location}{position}{statuses}";
     }
 
     /// <summary>

@@ -133,8 +133,8 @@ internal sealed partial class SmobAlertService
         var rowIdValue = TryGetMemberValue(value, "RowId");
         return rowIdValue switch
         {
-            uint integer => integer,
-            ushort shortValue => shortValue,
+            uint uintValue => uintValue,
+            ushort ushortValue => ushortValue,
             int intValue when intValue > 0 => (uint)intValue,
             long longValue when longValue > 0 && longValue <= uint.MaxValue => (uint)longValue,
             _ => 0
@@ -261,24 +261,24 @@ internal sealed partial class SmobAlertService
 
         try
         {
-            var territoryByName = GameDataNameResolver.ResolveTerritoryName(
+            var territoryName = GameDataNameResolver.ResolveTerritoryName(
                 _dataManager,
                 rowId.Value,
                 string.Empty);
-            if (!string.IsNullOrWhiteSpace(territoryByName)
-                && !string.Equals(territoryByName, rowId.Value.ToString(), StringComparison.Ordinal))
+            if (!string.IsNullOrWhiteSpace(territoryName)
+                && !string.Equals(territoryName, rowId.Value.ToString(), StringComparison.Ordinal))
             {
-                return territoryByName;
+                return territoryName;
             }
         }
         catch
         {
         }
 
-        var placeNameByName = GameDataNameResolver.ResolvePlaceName(_dataManager, rowId.Value);
-        if (!string.IsNullOrWhiteSpace(placeNameByName))
+        var placeName = GameDataNameResolver.ResolvePlaceName(_dataManager, rowId.Value);
+        if (!string.IsNullOrWhiteSpace(placeName))
         {
-            return placeNameByName;
+            return placeName;
         }
 
         return string.Empty;
@@ -402,11 +402,10 @@ internal sealed partial class SmobAlertService
     }
 
     /// <summary>
-    /// Returns map coordinates in RawX/RawY and world X/Z in MapX/MapY; the tuple names and values
-    /// are crossed, so callers must read them by position. Fails with all zeros when there is no
-    /// local player, no territory row or no map.
+    /// Returns the player's marker, map coordinates and world X/Z. Fails with all zeros when there
+    /// is no local player, no territory row or no map.
     /// </summary>
-    private (bool Created, SmobMarkerDefinition Marker, float RawX, float RawY, float MapX, float MapY) TryCreatePlayerMarkerUnsafe(uint territoryId)
+    private (bool Created, SmobMarkerDefinition Marker, float MapX, float MapY, float WorldX, float WorldZ) TryCreatePlayerMarkerUnsafe(uint territoryId)
     {
         var localPlayer = _objectTable.LocalPlayer;
         if (localPlayer is null)
@@ -427,8 +426,8 @@ internal sealed partial class SmobAlertService
 
         _ = territoryRow.Map.ValueNullable.Value;
         var mapCoordinates = MapUtil.GetMapCoordinates(localPlayer, false);
-        var rawX = localPlayer.Position.X;
-        var rawY = localPlayer.Position.Z;
+        var worldX = localPlayer.Position.X;
+        var worldZ = localPlayer.Position.Z;
         var mapCoordinateRange = GetMapCoordinateRangeForTerritory(territoryId);
         // Map coordinates begin at 1, so subtracting 1 and dividing by the range gives 0..1.
         // Example: coordinate 21.0 with a range of 40 gives 0.5, which becomes image pixel 512 of
@@ -438,7 +437,7 @@ internal sealed partial class SmobAlertService
         var imageX = (int)MathF.Round(mapPointX * 1023.0f);
         var imageY = (int)MathF.Round(mapPointY * 1023.0f);
         var marker = new SmobMarkerDefinition(territoryId, "YOU", imageX, imageY, mapPointX, mapPointY);
-        return (true, marker, mapCoordinates.X, mapCoordinates.Y, rawX, rawY);
+        return (true, marker, mapCoordinates.X, mapCoordinates.Y, worldX, worldZ);
     }
 
     /// <summary>

@@ -21,8 +21,6 @@ internal sealed partial class SmobAlertService
 
         /// <summary>Both the name and the world read as real text, not ids or placeholders.</summary>
         public bool IsReliable => IsReadableLookupText(Name) && IsReadableLookupText(WorldName);
-
-        public string PlayerName => Name;
     }
 
     private readonly record struct SmobDetectionSnapshot(
@@ -54,7 +52,7 @@ internal sealed partial class SmobAlertService
         public uint DwTime;
     }
 
-    private delegate void ProcessChatBoxDelegate(nint uiModule, nint message, nint unused, byte a4);
+    private delegate void ProcessChatBoxDelegate(nint uiModule, nint message, nint unused, byte flag);
 
     private struct Rect
     {

@@ -14,7 +14,7 @@ internal sealed partial class SmobAlertService : IDisposable
 {
     private const int SwRestore = 9;
     private const int SwShow = 5;
-    private const uint UiSuccess = 0;
+    private const uint ErrorSuccess = 0;
 
     private readonly IFramework _framework;
     private readonly IClientState _clientState;
@@ -280,7 +280,7 @@ internal sealed partial class SmobAlertService : IDisposable
                 territoryId, marker.PixelX, marker.PixelY);
         }
 
-        var fallbackMapDirectory = Path.Combine(_pluginInterface.ConfigDirectory.FullName, "SmobMaps");
+        var outputDirectory = Path.Combine(_pluginInterface.ConfigDirectory.FullName, "SmobMaps");
         var imagePath = await SmobMapRenderer.RenderMarkedMapAsync(
             framework: _framework,
             dataManager: _dataManager,
@@ -289,7 +289,7 @@ internal sealed partial class SmobAlertService : IDisposable
             fallbackMapImageDirectory: string.Empty,
             territoryId: territoryId,
             marker: marker,
-            outputDirectory: fallbackMapDirectory,
+            outputDirectory: outputDirectory,
             pluginLog: _pluginLog,
             labelFontSize: config.SmobMapLabelFontSize);
         // A render that returns a path but leaves no file on disk is treated the same as a failed
