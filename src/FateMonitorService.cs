@@ -377,7 +377,7 @@ internal sealed partial class FateMonitorService
 
                 var previousProgress = state.LastProgress;
                 var nextProgress = snapshot.Progress;
-                var immediateTerminated = false;
+                var completionQueued = false;
 
                 // While the spawn post is still in flight, values are recorded but no update is
                 // queued. A queued edit would find no MessageId and post a second message.
@@ -432,7 +432,7 @@ internal sealed partial class FateMonitorService
                     };
                     state.CompletedAtUtc = now;
                     state.CompletedAtRemainingSeconds = completionSnapshot.TimeRemainingSeconds;
-                    immediateTerminated = true;
+                    completionQueued = true;
                     // This pushes the next periodic update back a full interval, so a periodic
                     // edit cannot quickly overwrite the completion edit.
                     state.LastProgressUpdateSentAtUtc = now;
@@ -459,7 +459,7 @@ internal sealed partial class FateMonitorService
 
                 // Periodic edits happen at most once every 5 seconds for each event. The timestamp
                 // is set before the task is queued, so scans in the meantime do not queue more.
-                if (!immediateTerminated && now >= state.LastProgressUpdateSentAtUtc.AddSeconds(ProgressUpdateMinIntervalSeconds))
+                if (!completionQueued && now >= state.LastProgressUpdateSentAtUtc.AddSeconds(ProgressUpdateMinIntervalSeconds))
                 {
                     if (config.EnableDebugLog)
                     {
@@ -1088,14 +1088,14 @@ internal sealed partial class FateMonitorService
                         {
                             if (state.MapAttached && string.IsNullOrWhiteSpace(state.MapImageUrl))
                             {
-                                var rebind = await RefreshMapMessageContextAsync(
+                                var mapRefresh = await RefreshMapMessageContextAsync(
                                     config.FateWebhookUrl,
                                     state.MessageId ?? string.Empty,
                                     attempts: 2,
                                     delayMs: 150,
                                     enableDebugLog: config.EnableDebugLog,
                                     context: "edit-retry:" + reason);
-                                state.MapImageUrl = rebind.MapImageUrl;
+                                state.MapImageUrl = mapRefresh.MapImageUrl;
                             }
 
                             var retryUrl = !string.IsNullOrWhiteSpace(state.MapImageUrl) ? state.MapImageUrl : null;
@@ -1524,8 +1524,8 @@ internal sealed partial class FateMonitorService
                 return rowId;
             }
 
-            var territoryGameData = fate.GetType().GetProperty("GameData")?.GetValue(fate);
-            var territoryFromGameData = territoryGameData?.GetType().GetProperty("TerritoryType")?.GetValue(territoryGameData);
+            var fateGameData = fate.GetType().GetProperty("GameData")?.GetValue(fate);
+            var territoryFromGameData = fateGameData?.GetType().GetProperty("TerritoryType")?.GetValue(fateGameData);
             if (TryToUInt(territoryFromGameData?.GetType().GetProperty("RowId")?.GetValue(territoryFromGameData), out var rowIdFromGameData) && rowIdFromGameData != 0)
             {
                 return rowIdFromGameData;
@@ -1652,12 +1652,11 @@ internal sealed partial class FateMonitorService
                     && string.IsNullOrWhiteSpace(state.MapImageUrl)
                     && !string.IsNullOrWhiteSpace(state.MessageId))
                 {
-                    var rebind = await ResolveExternalMapImageUrlAsync(
+                    state.MapImageUrl = await ResolveExternalMapImageUrlAsync(
                         config.FateWebhookUrl,
                         state,
                         statusReason,
                         config.EnableDebugLog);
-                    state.MapImageUrl = rebind;
                 }
 
                 var currentImageUrl = await ResolveExternalMapImageUrlAsync(
@@ -1871,7 +1870,7 @@ internal sealed partial class FateMonitorService
         }
 
         var keys = rows
-            .Select(id => $"{id.Name}@{id.World}")
+            .Select(row => $"{row.Name}@{row.World}")
             .Distinct(StringComparer.OrdinalIgnoreCase)
             .ToList();
         var summary = string.Join(" / ", keys.Take(8));
@@ -1887,8 +1886,8 @@ internal sealed partial class FateMonitorService
     {
         try
         {
-            var staticDir = Path.Combine(_pluginInterface.ConfigDirectory.FullName, "FateMaps");
-            Directory.CreateDirectory(staticDir);
+            var outputDirectory = Path.Combine(_pluginInterface.ConfigDirectory.FullName, "FateMaps");
+            Directory.CreateDirectory(outputDirectory);
             var marker = BuildFateMarker(snapshot);
             return await SmobMapRenderer.RenderMarkedMapAsync(
                 _framework,
@@ -1898,7 +1897,7 @@ internal sealed partial class FateMonitorService
                 fallbackMapImageDirectory: string.Empty,
                 snapshot.TerritoryId,
                 marker,
-                staticDir,
+                outputDirectory,
                 _pluginLog,
                 config.FateMapLabelFontSize);
         }
@@ -1915,9 +1914,9 @@ internal sealed partial class FateMonitorService
     /// </summary>
     private SmobMarkerDefinition BuildFateMarker(FateSnapshot snapshot)
     {
-        var sizeFactor = GetMapCoordinateRangeForTerritory(snapshot.TerritoryId);
-        var xNorm = Math.Clamp((snapshot.MapX - 1f) / sizeFactor, 0f, 1f);
-        var yNorm = Math.Clamp((snapshot.MapY - 1f) / sizeFactor, 0f, 1f);
+        var coordinateRange = GetMapCoordinateRangeForTerritory(snapshot.TerritoryId);
+        var xNorm = Math.Clamp((snapshot.MapX - 1f) / coordinateRange, 0f, 1f);
+        var yNorm = Math.Clamp((snapshot.MapY - 1f) / coordinateRange, 0f, 1f);
         var rawX = (int)MathF.Round(xNorm * 1023f);
         var rawY = (int)MathF.Round(yNorm * 1023f);
         return new SmobMarkerDefinition(
@@ -2435,29 +2434,29 @@ internal sealed partial class FateMonitorService
     private static string BuildFateSenderName(string territoryName, string fateName)
     {
         const int maxDiscordNameLength = 80;
-        var normalizedAreaOrWorld = string.IsNullOrWhiteSpace(territoryName) ? "Unknown Area" : territoryName.Trim();
+        var normalizedArea = string.IsNullOrWhiteSpace(territoryName) ? "Unknown Area" : territoryName.Trim();
         var normalizedFate = string.IsNullOrWhiteSpace(fateName) ? "FATE" : fateName.Trim();
-        var name = $"[{normalizedAreaOrWorld}] {normalizedFate}";
+        var name = $"[{normalizedArea}] {normalizedFate}";
         if (name.Length <= maxDiscordNameLength)
         {
             return name;
         }
 
         // Keep [Area] format: shorten fate name first, then shorten area if still too long.
-        var fateMax = Math.Max(12, maxDiscordNameLength - normalizedAreaOrWorld.Length - 3);
+        var fateMax = Math.Max(12, maxDiscordNameLength - normalizedArea.Length - 3);
         if (fateMax < normalizedFate.Length)
         {
             normalizedFate = normalizedFate.Substring(0, Math.Max(1, fateMax - 1)) + "…";
         }
 
-        name = $"[{normalizedAreaOrWorld}] {normalizedFate}";
+        name = $"[{normalizedArea}] {normalizedFate}";
         if (name.Length <= maxDiscordNameLength)
         {
             return name;
         }
 
-        normalizedAreaOrWorld = normalizedAreaOrWorld.Substring(0, Math.Max(1, maxDiscordNameLength - normalizedFate.Length - 4)) + "…";
-        name = $"[{normalizedAreaOrWorld}] {normalizedFate}";
+        normalizedArea = normalizedArea.Substring(0, Math.Max(1, maxDiscordNameLength - normalizedFate.Length - 4)) + "…";
+        name = $"[{normalizedArea}] {normalizedFate}";
         return name.Length <= maxDiscordNameLength ? name : name.Substring(0, maxDiscordNameLength);
     }
 
