@@ -169,7 +169,7 @@ internal sealed class SmobTriggerDetectionService
             // enteredDuty compares against the status stored on the previous tick, so it is true
             // only on the tick the player switches into the duty status. A player first seen
             // already in duty has an empty stored status and also counts as entering.
-            var enteredDuty = !IsUsingInDuty(state.OnlineStatus) && IsUsingInDuty(onlineStatus);
+            var enteredDuty = !IsInDutyStatus(state.OnlineStatus) && IsInDutyStatus(onlineStatus);
             var effectiveAllowTrigger = repopReady && !triggerSmobSpawned;
 
             if (config.EnableDebugLog && IsMinionProbeTerritory(territoryName))
@@ -507,15 +507,15 @@ internal sealed class SmobTriggerDetectionService
     {
         // The cooldown key holds rule, territory id and normalized name@world, so the same player
         // triggering the same rule in another area is counted separately.
-        var didKey = $"{ruleId}:{territoryId}:{TrackedCharacterParser.Normalize(playerName)}@{TrackedCharacterParser.Normalize(playerWorld)}";
-        if (_lastNotifiedAt.TryGetValue(didKey, out var lastAt) && now - lastAt < cooldown)
+        var cooldownKey = $"{ruleId}:{territoryId}:{TrackedCharacterParser.Normalize(playerName)}@{TrackedCharacterParser.Normalize(playerWorld)}";
+        if (_lastNotifiedAt.TryGetValue(cooldownKey, out var lastAt) && now - lastAt < cooldown)
         {
             return;
         }
 
         // The timestamp is recorded before sending, so a failed send is not retried within the
         // cooldown. Entries in this dictionary are never removed.
-        _lastNotifiedAt[didKey] = now;
+        _lastNotifiedAt[cooldownKey] = now;
         // The config snapshot is captured now, so a later config change does not reroute a
         // notification already queued.
         _ = Task.Run(() => SendNotificationAsync(candidateName, conditionLabel, playerName, playerWorld, localWorldName, territoryName, config, sendToDebugWebhook));
@@ -876,7 +876,7 @@ internal sealed class SmobTriggerDetectionService
         return IsJob(onlineStatus, "UsingAChocoboPorter", "チョコボポーター移動中");
     }
 
-    private static bool IsUsingInDuty(string onlineStatus)
+    private static bool IsInDutyStatus(string onlineStatus)
     {
         return IsJob(onlineStatus, "InDuty", "コンテンツ中");
     }
@@ -1157,10 +1157,9 @@ internal sealed class SmobTriggerDetectionService
         try
         {
             var reference = pc.CurrentMinion;
-            var valueProperty = reference?.GetType().GetProperty("ValueNullable");
             // The minion reference type is read by reflection: it tries several wrappers for the
             // row and falls back to the reference itself.
-            var value = valueProperty?.GetValue(reference)
+            var value = reference?.GetType().GetProperty("ValueNullable")?.GetValue(reference)
                         ?? reference?.GetType().GetProperty("Value")?.GetValue(reference)
                         ?? reference?.GetType().GetProperty("Row")?.GetValue(reference)
                         ?? reference?.GetType().GetProperty("SheetValue")?.GetValue(reference)

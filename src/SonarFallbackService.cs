@@ -50,7 +50,7 @@ internal sealed class SonarFallbackService
     private readonly Func<ObserverConfiguration> _getConfig;
     private readonly object _pendingLock = new();
     private readonly List<PendingNotification> _pending = [];
-    private readonly Dictionary<string, DateTimeOffset> _recentRawLines = new(StringComparer.Ordinal);
+    private readonly Dictionary<string, DateTimeOffset> _recentDedupKeys = new(StringComparer.Ordinal);
     private readonly ConcurrentDictionary<string, uint> _territoryIdCache = new(StringComparer.Ordinal);
     private readonly ConcurrentDictionary<string, uint> _fateIdCache = new(StringComparer.Ordinal);
     private readonly object _smobCandidateLock = new();
@@ -166,9 +166,9 @@ internal sealed class SonarFallbackService
             // bound. The 15-second window in QueueIfNew is the one that actually suppresses
             // repeats.
             var staleBefore = now.AddMinutes(-5);
-            foreach (var key in _recentRawLines.Where(x => x.Value < staleBefore).Select(x => x.Key).ToArray())
+            foreach (var key in _recentDedupKeys.Where(x => x.Value < staleBefore).Select(x => x.Key).ToArray())
             {
-                _recentRawLines.Remove(key);
+                _recentDedupKeys.Remove(key);
             }
         }
 
@@ -187,16 +187,16 @@ internal sealed class SonarFallbackService
     /// only when an item is queued, so a steady stream of repeats still gets through once every 15
     /// seconds.
     /// </summary>
-    private void QueueIfNew(string rawKey, PendingNotification notification)
+    private void QueueIfNew(string dedupKey, PendingNotification notification)
     {
         lock (_pendingLock)
         {
-            if (_recentRawLines.TryGetValue(rawKey, out var seenAt) && DateTimeOffset.UtcNow - seenAt < TimeSpan.FromSeconds(15))
+            if (_recentDedupKeys.TryGetValue(dedupKey, out var seenAt) && DateTimeOffset.UtcNow - seenAt < TimeSpan.FromSeconds(15))
             {
                 return;
             }
 
-            _recentRawLines[rawKey] = DateTimeOffset.UtcNow;
+            _recentDedupKeys[dedupKey] = DateTimeOffset.UtcNow;
             _pending.Add(notification);
         }
     }
@@ -647,8 +647,8 @@ internal sealed class SonarFallbackService
     {
         try
         {
-            var terri = _dataManager.GetExcelSheet<Lumina.Excel.Sheets.TerritoryType>()?.GetRowOrDefault(territoryId);
-            if (terri?.Map.ValueNullable is not { } map)
+            var territoryRow = _dataManager.GetExcelSheet<Lumina.Excel.Sheets.TerritoryType>()?.GetRowOrDefault(territoryId);
+            if (territoryRow?.Map.ValueNullable is not { } map)
             {
                 return 40.0f;
             }
@@ -656,8 +656,8 @@ internal sealed class SonarFallbackService
             // The range shrinks as the size factor grows. A factor of 100 gives 40, and 200 gives
             // 40 * (100 / 200) = 20. A missing or non-positive factor is treated as 100.
             var sizeFactor = map.SizeFactor;
-            var raw = sizeFactor <= 0 ? 100.0f : sizeFactor;
-            var range = 40.0f * (100.0f / raw);
+            var mapSizeFactor = sizeFactor <= 0 ? 100.0f : sizeFactor;
+            var range = 40.0f * (100.0f / mapSizeFactor);
             // The guard keeps a later division by the range away from a near-zero divisor.
             return range > 0.001f ? range : 40.0f;
         }
