@@ -1110,10 +1110,10 @@ function jsonResponse(body) {
                     ImGui.TableNextRow();
 
                     ImGui.TableSetColumnIndex(0);
-                    var existing = _selectedFateIds.Contains(fate.Id);
-                    if (ImGui.Checkbox($"##fateSelected_{fate.Id}", ref existing))
+                    var isSelected = _selectedFateIds.Contains(fate.Id);
+                    if (ImGui.Checkbox($"##fateSelected_{fate.Id}", ref isSelected))
                     {
-                        if (existing)
+                        if (isSelected)
                         {
                             _selectedFateIds.Add(fate.Id);
                         }
@@ -1126,7 +1126,7 @@ function jsonResponse(body) {
 
                     ImGui.TableSetColumnIndex(1);
                     var mapNotify = _fateMapNotifyIds.Contains(fate.Id);
-                    if (!existing)
+                    if (!isSelected)
                         ImGui.BeginDisabled();
                     if (ImGui.Checkbox($"##fateMapNotify_{fate.Id}", ref mapNotify))
                     {
@@ -1135,7 +1135,7 @@ function jsonResponse(body) {
                         else
                             _fateMapNotifyIds.Remove(fate.Id);
                     }
-                    if (!existing)
+                    if (!isSelected)
                         ImGui.EndDisabled();
 
                     ImGui.TableSetColumnIndex(2);
@@ -1229,10 +1229,10 @@ function jsonResponse(body) {
         {
             foreach (var rule in SmobTriggerRuleCatalog.Rules)
             {
-                var included = _disabledSmobTriggerRuleIds.Contains(rule.Id);
-                if (ImGui.Checkbox(_notificationLanguage == ObserverConfiguration.NotificationLanguageType.JP ? rule.JapaneseLabel : rule.EnglishLabel, ref included))
+                var excluded = _disabledSmobTriggerRuleIds.Contains(rule.Id);
+                if (ImGui.Checkbox(_notificationLanguage == ObserverConfiguration.NotificationLanguageType.JP ? rule.JapaneseLabel : rule.EnglishLabel, ref excluded))
                 {
-                    if (included) _disabledSmobTriggerRuleIds.Add(rule.Id);
+                    if (excluded) _disabledSmobTriggerRuleIds.Add(rule.Id);
                     else _disabledSmobTriggerRuleIds.Remove(rule.Id);
                 }
             }
@@ -1448,12 +1448,12 @@ function jsonResponse(body) {
 
         foreach (var line in raw.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
         {
-            var payload = line.Split('|', 2, StringSplitOptions.TrimEntries);
-            if (payload.Length != 2)
+            var parts = line.Split('|', 2, StringSplitOptions.TrimEntries);
+            if (parts.Length != 2)
                 continue;
 
-            var target = payload[0].Trim();
-            var webhookUrl = payload[1].Trim();
+            var target = parts[0].Trim();
+            var webhookUrl = parts[1].Trim();
             if (string.IsNullOrWhiteSpace(target) || string.IsNullOrWhiteSpace(webhookUrl))
                 continue;
 
