@@ -36,8 +36,8 @@ internal sealed class AppsScriptSpreadsheetClient : ISpreadsheetClient
                 status = record.Status,
                 // Whole seconds with the offset, e.g. 2026-02-27T14:33:22+09:00, which the
                 // script's date parsing accepts.
-                updatedAtUtc = record.UpdatedAtUtc.ToString("yyyy-MM-dd'T'HH:mm:sszzz", CultureInfo.InvariantCulture),
-                stayStartAtUtc = record.StayStartAtUtc.ToString("yyyy-MM-dd'T'HH:mm:sszzz", CultureInfo.InvariantCulture),
+                updatedAtUtc = record.UpdatedAtJst.ToString("yyyy-MM-dd'T'HH:mm:sszzz", CultureInfo.InvariantCulture),
+                stayStartAtUtc = record.StayStartAtJst.ToString("yyyy-MM-dd'T'HH:mm:sszzz", CultureInfo.InvariantCulture),
                 pluginVersion = record.PluginVersion,
                 reason = record.Reason,
             },

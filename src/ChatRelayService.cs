@@ -159,7 +159,7 @@ internal sealed class ChatRelayService
         var uiState = FFXIVClientStructs.FFXIV.Client.Game.UI.UIState.Instance();
         // UIState may not be available yet; treat that as no instance.
         var instanceId = uiState == null ? 0 : uiState->PublicInstance.InstanceId;
-        var instanceSuffix = FormatInstanceSuffix((uint)instanceId);
+        var instanceSuffix = FormatInstanceSuffix(instanceId);
         return $"[{worldName}] {areaName}{instanceSuffix}";
     }
 

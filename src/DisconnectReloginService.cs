@@ -295,7 +295,7 @@ internal sealed class DisconnectReloginService : IDisposable
         if (module is null)
             return false;
 
-        var worldNames = (StringArrayData*)module->AtkArrayDataHolder.StringArrays[1];
+        var worldNames = module->AtkArrayDataHolder.StringArrays[1];
         if (worldNames is null)
             return false;
 

@@ -396,19 +396,19 @@ internal static class SmobMapRenderer
 
         // The Map reference is read by reflection because its shape differs by Lumina version: a
         // nullable accessor, a Value accessor, or the row itself.
-        var mapProperty = TryGetPropertyValue(territoryType, "Map");
+        var mapReference = TryGetPropertyValue(territoryType, "Map");
         var mapRow =
-            TryGetPropertyValue(mapProperty, "ValueNullable")
-            ?? TryGetPropertyValue(mapProperty, "Value")
-            ?? mapProperty;
+            TryGetPropertyValue(mapReference, "ValueNullable")
+            ?? TryGetPropertyValue(mapReference, "Value")
+            ?? mapReference;
         // RowId is read from the reference first; -1 means no integral RowId was found, and 0 is
         // also skipped below.
-        var mapRowId = TryGetIntegralProperty(mapProperty ?? territoryType, "RowId");
+        var mapRowId = TryGetIntegralProperty(mapReference ?? territoryType, "RowId");
 
         pluginLog.Debug(
             "Map resolution probe. territoryId={TerritoryId}, mapRefType={MapRefType}, mapRowType={MapRowType}, mapRowId={MapRowId}",
             territoryId,
-            mapProperty?.GetType().FullName ?? "null",
+            mapReference?.GetType().FullName ?? "null",
             mapRow?.GetType().FullName ?? "null",
             mapRowId);
         if (mapRow is not null)
@@ -926,12 +926,12 @@ internal static class SmobMapRenderer
         var outputPath = Path.Combine(outputDirectory, $"map_placeholder_{territoryId}_{DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()}_{Guid.NewGuid():N}.png");
         using var bitmap = new Bitmap(1024, 1024);
         using var graphics = Graphics.FromImage(bitmap);
-        using var bg = new SolidBrush(Color.FromArgb(255, 24, 28, 36));
-        using var text = new SolidBrush(Color.FromArgb(220, 210, 210, 210));
+        using var backgroundBrush = new SolidBrush(Color.FromArgb(255, 24, 28, 36));
+        using var textBrush = new SolidBrush(Color.FromArgb(220, 210, 210, 210));
         using var font = new Font("Segoe UI", 28f, FontStyle.Bold);
 
-        graphics.FillRectangle(bg, 0, 0, bitmap.Width, bitmap.Height);
-        graphics.DrawString($"No map source ({territoryId})", font, text, 40f, 40f);
+        graphics.FillRectangle(backgroundBrush, 0, 0, bitmap.Width, bitmap.Height);
+        graphics.DrawString($"No map source ({territoryId})", font, textBrush, 40f, 40f);
         bitmap.Save(outputPath, System.Drawing.Imaging.ImageFormat.Png);
         return outputPath;
     }

@@ -1,8 +1,8 @@
 namespace HuntVoidWatcher;
 
 /// <summary>
-/// The two *AtUtc fields are filled with JST-offset (+09:00) values by SpreadsheetSyncService, so
-/// they carry a +09:00 offset, not UTC.
+/// The two *AtJst fields are filled with JST-offset (+09:00) values by SpreadsheetSyncService; the
+/// web app receives them as updatedAtUtc and stayStartAtUtc.
 /// </summary>
 internal sealed record SpreadsheetPresenceRecord(
     string CharacterKey,
@@ -11,7 +11,7 @@ internal sealed record SpreadsheetPresenceRecord(
     uint TerritoryId,
     string TerritoryName,
     string Status,
-    DateTimeOffset UpdatedAtUtc,
-    DateTimeOffset StayStartAtUtc,
+    DateTimeOffset UpdatedAtJst,
+    DateTimeOffset StayStartAtJst,
     string PluginVersion,
     string Reason);

@@ -195,8 +195,8 @@ internal sealed class SpreadsheetSyncService : IDisposable
             TerritoryId: snapshot.TerritoryId,
             TerritoryName: snapshot.TerritoryName,
             Status: status,
-            UpdatedAtUtc: nowJst,
-            StayStartAtUtc: stayStartAtJst,
+            UpdatedAtJst: nowJst,
+            StayStartAtJst: stayStartAtJst,
             PluginVersion: PluginVersion.Current,
             Reason: reason);
     }
@@ -214,8 +214,8 @@ internal sealed class SpreadsheetSyncService : IDisposable
             TerritoryId: 0,
             TerritoryName: "offline",
             Status: "offline",
-            UpdatedAtUtc: nowJst,
-            StayStartAtUtc: stayStartAtJst,
+            UpdatedAtJst: nowJst,
+            StayStartAtJst: stayStartAtJst,
             PluginVersion: PluginVersion.Current,
             Reason: reason);
     }
@@ -232,8 +232,8 @@ internal sealed class SpreadsheetSyncService : IDisposable
             TerritoryId: 0,
             TerritoryName: "offline",
             Status: "offline",
-            UpdatedAtUtc: nowJst,
-            StayStartAtUtc: stayStartAtJst,
+            UpdatedAtJst: nowJst,
+            StayStartAtJst: stayStartAtJst,
             PluginVersion: PluginVersion.Current,
             Reason: reason);
     }
