@@ -129,7 +129,6 @@ namespace FFXIVClientStructs.StandIn
 
             var data = Alloc<StringArrayData>();
             Strings(texts, out data->StringArray);
-            data->AtkArrayDataSize = texts.Count;
             module->AtkArrayDataHolder.StringArrays[index] = data;
         }
 

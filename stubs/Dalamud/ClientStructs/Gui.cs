@@ -160,7 +160,6 @@ namespace FFXIVClientStructs.FFXIV.Component.GUI
 
     public unsafe struct StringArrayData
     {
-        public int AtkArrayDataSize;
         public CStringPointer* StringArray;
     }
 
@@ -188,14 +187,14 @@ namespace FFXIVClientStructs.FFXIV.Client.UI
         public CStringPointer* EntryNames;
     }
 
-    public struct AddonPopupMenuDerive
-    {
-        public PopupMenu PopupMenu;
-    }
-
     public struct AddonSelectString
     {
         public AtkUnitBase AtkUnitBase;
-        public AddonPopupMenuDerive PopupMenu;
+        public PopupMenuDerive PopupMenu;
+
+        public struct PopupMenuDerive
+        {
+            public PopupMenu PopupMenu;
+        }
     }
 }
