@@ -33,8 +33,7 @@ internal sealed partial class SmobAlertService
     {
         HashSet<int> rankCodes = new();
 
-        PropertyInfo[] rowProperties = row!.GetType().GetProperties();
-        foreach (PropertyInfo property in rowProperties)
+        foreach (PropertyInfo property in row!.GetType().GetProperties())
         {
             if (!IsLikelyRankProperty(property.Name))
             {
@@ -161,8 +160,7 @@ internal sealed partial class SmobAlertService
     /// </summary>
     private static bool TryExtractNameFromKnownFields<T>(T row, out string name)
     {
-        PropertyInfo[] rowProperties = row!.GetType().GetProperties();
-        foreach (PropertyInfo property in rowProperties)
+        foreach (PropertyInfo property in row!.GetType().GetProperties())
         {
             if (!IsLikelyNameProperty(property.Name))
             {
@@ -229,8 +227,7 @@ internal sealed partial class SmobAlertService
 
     private static bool TryExtractNameIdFromKnownFields<T>(T row, out uint nameId)
     {
-        PropertyInfo[] rowProperties = row!.GetType().GetProperties();
-        foreach (PropertyInfo property in rowProperties)
+        foreach (PropertyInfo property in row!.GetType().GetProperties())
         {
             if (!IsLikelyNameProperty(property.Name))
             {
@@ -438,10 +435,7 @@ internal sealed partial class SmobAlertService
 
     private static IEnumerable<string> ExtractStrings(object value)
     {
-        Type type = value.GetType();
-        PropertyInfo[] properties = type.GetProperties();
-
-        foreach (PropertyInfo property in properties)
+        foreach (PropertyInfo property in value.GetType().GetProperties())
         {
             object? raw;
             try
@@ -584,8 +578,7 @@ internal sealed partial class SmobAlertService
     /// </summary>
     private static bool IsSmobPopMessage(string text, ClientLanguage language)
     {
-        var keywords = GetKeywords(language);
-        return keywords.Any(k => text.Contains(k, StringComparison.Ordinal));
+        return GetKeywords(language).Any(k => text.Contains(k, StringComparison.Ordinal));
     }
 
     private static string[] GetKeywords(ClientLanguage language)
